@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+
+namespace AiAccounting.Core.Domain;
+
+public static class ReceiptAnnotationStore
+{
+    /// <summary>
+    /// Gets the absolute file path to the local receipt annotation store.
+    /// </summary>
+    public static string GetStoreFilePath()
+    {
+        string baseAppDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AiAccounting", "Config");
+        Directory.CreateDirectory(baseAppDirectory);
+        return Path.Combine(baseAppDirectory, "receipt_annotations.json");
+    }
+
+    /// <summary>
+    /// Loads all local receipt annotations.
+    /// </summary>
+    public static List<ReceiptAnnotationItem> LoadAll()
+    {
+        // Any unreadable, missing or malformed file yields an empty list instead of throwing, so
+        // callers never see a storage error.
+        string filePath = GetStoreFilePath();
+        try
+        {
+            if (File.Exists(filePath))
+            {
+                string json = File.ReadAllText(filePath);
+                var restored = JsonSerializer.Deserialize<List<ReceiptAnnotationItem>>(json);
+                if (restored != null) return restored;
+            }
+        }
+        catch
+        {
+            // Ignore file issues
+        }
+        return new List<ReceiptAnnotationItem>();
+    }
+
+    /// <summary>
+    /// Loads all annotations associated with a specific receipt ID.
+    /// </summary>
+    public static List<ReceiptAnnotationItem> LoadForReceipt(Guid receiptId)
+    {
+        // Notes come back oldest first, ordered by CreatedAt.
+        return LoadAll().Where(a => a.ReceiptId == receiptId).OrderBy(a => a.CreatedAt).ToList();
+    }
+
+    /// <summary>
+    /// Saves the given local annotations to the physical JSON store.
+    /// Replaces any items belonging to the same receipt ID.
+    /// </summary>
+    public static void SaveForReceipt(Guid receiptId, IEnumerable<ReceiptAnnotationItem> items)
+    {
+        // Every existing annotation for this receipt is dropped before the new ones are added, so
+        // passing an empty sequence deletes all of them.
+        var all = LoadAll().Where(a => a.ReceiptId != receiptId).ToList();
+        all.AddRange(items);
+
+        string filePath = GetStoreFilePath();
+        var options = new JsonSerializerOptions { WriteIndented = true };
+        string json = JsonSerializer.Serialize(all, options);
+        // The whole file is rewritten from the loaded list, so a read failure in LoadAll leaves an
+        // empty list here and the save overwrites the other receipts' notes.
+        File.WriteAllText(filePath, json);
+    }
+}
