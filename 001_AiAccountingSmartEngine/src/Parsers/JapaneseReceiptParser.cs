@@ -109,19 +109,19 @@ public static partial class JapaneseReceiptParser
         var boxes = blocks.Select(b => b.BoundingBox).ToList();
 
         return new ReceiptExtractionResult(
-            EngineName: engineName,
+            EngineUsed: engineName,
             TransactionDate: date,
-            MerchantName: merchantHeader.Trim(),
-            PrimaryDescription: primaryDescription.Trim(),
-            TaxIncludedTotal: grandTotal,
-            TaxExcludedSubtotal10: stdB,
-            ConsumptionTax10: stdT,
-            TaxExcludedSubtotal8: redB,
-            ConsumptionTax8: redT,
-            TaxRegistrationNumber: tNumber,
-            Confidence: avgConfidence,
-            LineItems: extractedItems,
-            OcrBoundingBoxes: boxes
+            VendorName: merchantHeader.Trim(),
+            Summary: primaryDescription.Trim(),
+            TotalAmount: grandTotal,
+            Tax10BaseAmount: stdB,
+            Tax10TaxAmount: stdT,
+            Tax8BaseAmount: redB,
+            Tax8TaxAmount: redT,
+            InvoiceNumber: tNumber,
+            OcrConfidence: avgConfidence,
+            Items: extractedItems,
+            BoundingBoxes: boxes
         );
     }
 

@@ -538,7 +538,7 @@ namespace AiAccounting.App.ViewModels
                     // so files only drop out here when no client exists. Grouping by Id gives one
                     // batch import per client.
                     var groupedByClient = routedPendingFiles
-                        .Select(item => new { item.FilePath, TargetClient = ResolveTargetClientForSubfolder(item.ClientSubfolderName) })
+                        .Select(item => new { item.FilePath, TargetClient = ResolveTargetClientForSubfolder(item.ClientName) })
                         .Where(x => x.TargetClient != null)
                         .GroupBy(x => x.TargetClient!.Id)
                         .ToList();

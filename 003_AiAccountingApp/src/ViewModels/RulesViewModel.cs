@@ -697,15 +697,15 @@ public partial class RulesViewModel : ViewModelBase
     public void RunRuleTest()
     {
         // The tester runs against the in-memory Rules, so unsaved edits are not seen but saved
-        // ones are, without a reload. It always uses today's date and isCashier false.
+        // ones are, without a reload. It always uses today's date and no reduced tax rate.
         var result = _matcher.Match(
-            vendor: TestVendor,
+            vendorName: TestVendor,
             summary: TestSummary,
             totalAmount: TestAmount,
-            receiptDate: DateTime.Today,
-            isQualified: TestIsQualified,
-            isCashier: false,
-            cachedRules: Rules,
+            transactionDate: DateTime.Today,
+            isQualifiedInvoice: TestIsQualified,
+            hasReducedTaxRate: false,
+            customRules: Rules,
             category: TestCategory
         );
 

@@ -632,11 +632,10 @@ if (!string.IsNullOrWhiteSpace(ReceiptStatusFilter) && ReceiptStatusFilter != "A
 
             Core.Domain.AuditLogStore.Append(
                 action: "RECEIPT_REVIEWED",
-                targetType: "receipt",
-                targetId: SelectedReceipt.Id.ToString(),
-                detailJson: $"{{\"status\":\"SUGGESTED\",\"vendor\":\"{SelectedReceipt.VendorName}\",\"amount\":{SelectedReceipt.TotalAmount},\"revisionReason\":\"{SelectedReceipt.RevisionReason}\"}}",
-                clientId: _activeClient?.Id,
-                clientCode: null);
+                entityType: "receipt",
+                entityId: SelectedReceipt.Id.ToString(),
+                diffSummary: $"{{\"status\":\"SUGGESTED\",\"vendor\":\"{SelectedReceipt.VendorName}\",\"amount\":{SelectedReceipt.TotalAmount},\"revisionReason\":\"{SelectedReceipt.RevisionReason}\"}}",
+                clientId: _activeClient?.Id);
 
             StatusMessage = $"✎ 証憑 [{SelectedReceipt.OriginalFileName}] を草稿保存（🤖 AI確認済）しました。";
         }

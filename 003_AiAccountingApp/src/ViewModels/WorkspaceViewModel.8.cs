@@ -11,59 +11,12 @@ using AiAccounting.Data.Repositories;
 using AiAccounting.Licensing;
 using AvPoint = Avalonia.Point;
 using AvisMatrix = Avalonia.Matrix;
-using AiAccounting.SmartEngine.Cognitive;
-using AiAccounting.SmartEngine.Financial;
-using AiAccounting.SmartEngine.Logic;
 using Microsoft.Extensions.DependencyInjection;
-using AiAccounting.SmartEngine.Logic.Models;
 
 namespace AiAccounting.App.ViewModels
 {
     public partial class WorkspaceViewModel
     {
-        [ObservableProperty]
-        private string _editingTransactionDateText = default!;
-
-        [ObservableProperty]
-        private string _editingVendorName = default!;
-
-        [ObservableProperty]
-        private string _editingInvoiceNumber = default!;
-
-        [ObservableProperty]
-        private bool _editingIsQualifiedInvoice;
-
-        [ObservableProperty]
-        private string _ntaVerificationBadge = default!;
-
-        /// <summary>摘要フィールド编辑缓冲（写回时按半角換算截断到有效的最大摘要长度）.</summary>
-        [ObservableProperty]
-        private string _editingSummary = default!;
-
-        /// <summary>摘要の半角換算長バッジ.</summary>
-        [ObservableProperty]
-        private string _summaryHalfWidthBadge = default!;
-
-        /// <summary>红字冲账理由（写入选中回单的 RevisionReason）.</summary>
-        [ObservableProperty]
-        private string _editingRevisionReason = default!;
-
-        /// <summary>右側パネルに「PDF再出力記録済みロック」badgeを表示するかどうか.</summary>
-        [ObservableProperty]
-        private bool _isCurrentReceiptExportedLocked;
-
-        [ObservableProperty]
-        private bool _isEditingTransactionDate;
-
-        [ObservableProperty]
-        private bool _isEditingVendorName;
-
-        [ObservableProperty]
-        private bool _isEditingInvoiceNumber;
-
-        [ObservableProperty]
-        private bool _isEditingSummaryField;
-
         /// <summary>
         /// Responds to <see cref="ZoomLevel"/> changing and updates the computed <see cref="ZoomPercentBadge"/> display.
         /// </summary>

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using AiAccounting.Core.Domain;
 using AiAccounting.Core.Services;
-using AiAccounting.Licensing.Services;
 
 namespace AiAccounting.App.ViewModels;
 
@@ -74,7 +73,7 @@ public partial class WorkspaceViewModel : ViewModelBase
 
     // 左右数值联动感应字段
     [ObservableProperty]
-    private BoundingBoxRect _highlightedBoundingBox;
+    private BoundingBoxRect? _highlightedBoundingBox;
 
     [ObservableProperty]
     private string _highlightedFieldBanner = "原图联动就绪：选中右侧分录行时自动框选原图区域";

@@ -8,7 +8,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Avalonia.Controls.Shapes;
 using System;
 using System.Collections.Generic;
 using System.IO;

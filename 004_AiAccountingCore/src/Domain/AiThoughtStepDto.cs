@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
 using AiAccounting.Core.Accounting;
 using AiAccounting.Core.Confidence;
-using AiAccounting.Core.Ocr;
 
 namespace AiAccounting.Core.Domain;
 

@@ -78,5 +78,14 @@ public record LicenseValidationReport(
     bool IsValid,
     string Reason,
     double HardwareMatchScore,
-    bool IsTimeRollbackDetected,
-    LicensePayload? Payload);
+    bool IsTimeRollbackDetected = false,
+    LicensePayload? Payload = null);
+
+/// <summary>
+/// シリアルキーが示すエディション (ステータスバイトの最下位ビット)
+/// </summary>
+public enum LicenseEdition
+{
+    SingleCompany,
+    FirmNetwork
+}

@@ -27,9 +27,9 @@ namespace AiAccounting.Licensing.Validation
             var timeCheck = _timeGuard.VerifyAndAdvanceTime(simulatedNowUtc: simulatedNowUtc);
             if (!timeCheck.IsValid)
             {
-                // Only this path sets IsClockRollbackDetected. No payload is returned because
+                // Only this path sets IsTimeRollbackDetected. No payload is returned because
                 // nothing has been parsed yet.
-                return new LicenseValidationReport(false, timeCheck.Reason, 0.0, IsClockRollbackDetected: true, null);
+                return new LicenseValidationReport(false, timeCheck.Reason, 0.0, IsTimeRollbackDetected: true, null);
             }
 
             SignedLicenseDocument? document;

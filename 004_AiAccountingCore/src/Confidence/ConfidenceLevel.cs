@@ -1,0 +1,8 @@
+namespace AiAccounting.Core.Confidence;
+
+public enum ConfidenceLevel
+{
+    High,
+    Medium,
+    Low
+}
