@@ -459,9 +459,9 @@ public partial class ClientSettingsViewModel : ViewModelBase
     {
         // Display options carry a code before the first space, so matching is by prefix and
         // case-insensitive. An unknown or empty code falls back to the first option, e.g.
-        // "GENERAL" or "ACTIVE". An empty code matches the first option too, because every string
+        // "GENERAL" or "ACTIVE". An empty or null code matches the first option too, because every string
         // starts with "".
-        return options.FirstOrDefault(o => o.StartsWith(code, StringComparison.OrdinalIgnoreCase)) ?? options[0];
+        return options.FirstOrDefault(o => o.StartsWith(code ?? string.Empty, StringComparison.OrdinalIgnoreCase)) ?? options[0];
     }
 
     private static string ExtractCode(string optionText)
