@@ -37,7 +37,7 @@ namespace AiAccounting.Licensing.Validation
                 .Trim()
                 .ToUpperInvariant();
 
-            if (!keyToParse.StartsWith("X-") || keyToParse.Length != 20)
+            if (!keyToParse.StartsWith('X') || keyToParse.Length != 20)
                 return (false, "密钥格式错误，安全前缀或长度不匹配", LicenseEdition.SingleCompany, DateTime.MinValue, 0, 0, false);
 
             byte[] fullCiphertext = RsaLicenseCrypto.DecodeBase32(keyToParse.Substring(4));
