@@ -228,7 +228,9 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
         {
             if (usage.TryGetProperty("promptTokenCount", out var p) && p.TryGetInt32(out var pVal)) inTokens = pVal;
             if (usage.TryGetProperty("candidatesTokenCount", out var c) && c.TryGetInt32(out var cVal)) outTokens = cVal;
-            if (usage.TryGetProperty("totalTokenCount", out var t) && t.TryGetInt32(out var tVal)) totTokens = tVal;
+            // The third count becomes ReceiptExtractionResult.ThinkingTokens, which is added to the
+            // other two; Gemini's totalTokenCount already holds them, so its thoughts count is read.
+            if (usage.TryGetProperty("thoughtsTokenCount", out var t) && t.TryGetInt32(out var tVal)) totTokens = tVal;
         }
 
         return (StripCodeFences(contentText), inTokens, outTokens, totTokens);
