@@ -10,6 +10,13 @@ public class ClientCompanyConfiguration : IEntityTypeConfiguration<ClientCompany
     {
         builder.ToTable("ClientCompanies");
         builder.HasKey(c => c.Id);
+        // Same NOT NULL columns and defaults as the ALTER list in AccountingDbContext, so a fresh and a
+        // migrated database agree; a null setting is left out of the INSERT and takes the default.
+        builder.Property(c => c.YayoiTargetEdition).IsRequired().HasDefaultValue("YAYOI_DESKTOP");
+        builder.Property(c => c.Status).HasDefaultValue("ACTIVE");
+        builder.Property(c => c.CustomPointHandlingMode).IsRequired().HasDefaultValue("NET_AMOUNT");
+        builder.Property(c => c.CustomDescriptionTemplate).IsRequired().HasDefaultValue("{vendor} {store_name} {category}");
+        builder.Property(c => c.CustomDefaultFallbackCategory).IsRequired().HasDefaultValue("諸経費");
         builder.HasMany(c => c.ChartOfAccounts).WithOne().HasForeignKey(a => a.ClientId).OnDelete(DeleteBehavior.Cascade);
         builder.HasMany(c => c.AccountingRules).WithOne().HasForeignKey(r => r.ClientId).OnDelete(DeleteBehavior.Cascade);
         builder.HasMany(c => c.Receipts).WithOne().HasForeignKey(r => r.ClientId).OnDelete(DeleteBehavior.Cascade);
@@ -22,6 +29,7 @@ public class ClientChartOfAccountConfiguration : IEntityTypeConfiguration<Client
     {
         builder.ToTable("ChartOfAccounts");
         builder.HasKey(a => a.Id);
+        builder.Property(a => a.AccountType).HasDefaultValue("EXPENSE");
         builder.HasIndex(a => new { a.ClientId, a.Code });
     }
 }

@@ -213,7 +213,7 @@ public class AccountingDbContext : DbContext
             """ALTER TABLE "ClientCompanies" ADD COLUMN "Status" TEXT NOT NULL DEFAULT 'ACTIVE';""",
             """ALTER TABLE "ClientCompanies" ADD COLUMN "UseCustomPolicy" INTEGER NOT NULL DEFAULT 0;""",
             """ALTER TABLE "ClientCompanies" ADD COLUMN "CustomPointHandlingMode" TEXT NOT NULL DEFAULT 'NET_AMOUNT';""",
-            """ALTER TABLE "ClientCompanies" ADD COLUMN "CustomDescriptionTemplate" TEXT NOT NULL DEFAULT '{vendor} {store_name} {category}';""",
+            """ALTER TABLE "ClientCompanies" ADD COLUMN "CustomDescriptionTemplate" TEXT NOT NULL DEFAULT '{{vendor}} {{store_name}} {{category}}';""",
             """ALTER TABLE "ClientCompanies" ADD COLUMN "CustomMaxSummaryLength" INTEGER NOT NULL DEFAULT 64;""",
             """ALTER TABLE "ClientCompanies" ADD COLUMN "CustomDefaultFallbackCategory" TEXT NOT NULL DEFAULT '諸経費';""",
             // ChartOfAccounts の追加カラム
