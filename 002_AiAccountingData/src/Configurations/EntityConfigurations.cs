@@ -86,6 +86,8 @@ public class JournalLineConfiguration : IEntityTypeConfiguration<JournalLine>
     {
         builder.ToTable("JournalLines");
         builder.HasKey(l => l.Id);
+        // Lines get their Guid in code, so a new line added to a tracked entry is inserted, not updated.
+        builder.Property(l => l.Id).ValueGeneratedNever();
     }
 }
 

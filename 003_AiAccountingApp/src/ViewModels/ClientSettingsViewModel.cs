@@ -192,6 +192,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
 
         // The list is re-filtered so that rows show the new status.
         ApplyClientListFilter();
+        ClientUpdated?.Invoke(target);
         AuditLogStore.Append("CLIENT_UPDATED", "client", target.CompanyCode, $"{{\"name\":\"{target.Name}\",\"status\":\"{target.Status}\"}}", target.Id);
         SaveStatusMessage = target.Status == "ACTIVE" ? $"▶ 顧問先 [{target.Name}] のステータスを「有効 (ACTIVE)」に再開しました。" : $"⏸ 顧問先 [{target.Name}] のステータスを「停止中 (SUSPENDED)」に変更しました。";
     }
@@ -209,7 +210,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
         // A blank status is shown as ACTIVE. Saving then writes "ACTIVE" back, because ExtractCode
         // reads the displayed option.
         ClientStatusOption = MatchOptionPrefix(ClientStatusOptions, string.IsNullOrWhiteSpace(client.Status) ? "ACTIVE" : client.Status);
-        AccountingPeriodStart = client.AccountingPeriodStart;
+        AccountingPeriodStart = client.AccountingPeriodStart ?? string.Empty;
         CheckAccountingPeriod = client.CheckAccountingPeriod;
         ConfidenceThreshold = client.ConfidenceThreshold;
         LockedPeriodsCsv = client.LockedPeriodsCsv;
@@ -222,18 +223,18 @@ public partial class ClientSettingsViewModel : ViewModelBase
         CompositeVoucherStyle = MatchOptionPrefix(CompositeStyleOptions, client.CompositeVoucherStyle);
         SingleVoucherFlag = MatchOptionPrefix(SingleFlagOptions, client.SingleVoucherFlag);
 
-        ExportDebitSubAccount = client.ExportDebitSubAccount;
-        ExportDebitDepartment = client.ExportDebitDepartment;
-        ExportCreditSubAccount = client.ExportCreditSubAccount;
-        ExportCreditDepartment = client.ExportCreditDepartment;
-        ExportGeneratedBy = client.ExportGeneratedBy;
+        ExportDebitSubAccount = client.ExportDebitSubAccount ?? string.Empty;
+        ExportDebitDepartment = client.ExportDebitDepartment ?? string.Empty;
+        ExportCreditSubAccount = client.ExportCreditSubAccount ?? string.Empty;
+        ExportCreditDepartment = client.ExportCreditDepartment ?? string.Empty;
+        ExportGeneratedBy = client.ExportGeneratedBy ?? string.Empty;
 
         // v2.2.0 独自テンプレ策略
         UseCustomPolicy = client.UseCustomPolicy;
-        CustomDescriptionTemplate = client.CustomDescriptionTemplate;
+        CustomDescriptionTemplate = client.CustomDescriptionTemplate ?? string.Empty;
         CustomMaxSummaryLength = client.CustomMaxSummaryLength;
         CustomPointHandlingMode = MatchOptionPrefix(PointModeOptions, client.CustomPointHandlingMode);
-        CustomDefaultFallbackCategory = client.CustomDefaultFallbackCategory;
+        CustomDefaultFallbackCategory = client.CustomDefaultFallbackCategory ?? string.Empty;
 
         // This mirrors OnYayoiTargetEditionChanged: only YAYOI_NEXT picks index 1, and anything
         // else picks the desktop option.

@@ -674,6 +674,7 @@ public partial class SystemSettingsViewModel : ViewModelBase
         // Saves only the model list with its new ping status; other form fields are not applied
         // and the router is not reconfigured.
         _settings.Models = Models.ToList();
+        _settings.UiThemeMode = DesktopAppSystemSettings.LoadOrDefault().UiThemeMode;
         _settings.Save();
     }
 
@@ -929,6 +930,7 @@ public partial class SystemSettingsViewModel : ViewModelBase
         _settings.HotFolderScannerPath = HotFolderScannerPath.Trim();
         _settings.EnableHotFolderMonitoring = EnableHotFolderMonitoring;
 
+        _settings.UiThemeMode = DesktopAppSystemSettings.LoadOrDefault().UiThemeMode;
         _settings.Save();
         EngineSettingsUpdated?.Invoke();
         // Always raised, even when the hot-folder fields didn't change.
@@ -945,6 +947,7 @@ public partial class SystemSettingsViewModel : ViewModelBase
         if (_isLoadingSettings) return;
         _settings.EnableHotFolderMonitoring = value;
         _settings.HotFolderScannerPath = HotFolderScannerPath.Trim();
+        _settings.UiThemeMode = DesktopAppSystemSettings.LoadOrDefault().UiThemeMode;
         _settings.Save();
         HotFolderSettingsChanged?.Invoke();
     }
