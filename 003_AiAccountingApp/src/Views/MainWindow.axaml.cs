@@ -327,6 +327,11 @@ public partial class MainWindow : Window
     {
         if (this.DataContext is MainWindowViewModel vm)
         {
+            // A tax-class edit may pick a transition class, which turns the header non-qualified.
+            if (e.Column.Header as string == "税区分" && e.Row.DataContext is JournalLine line)
+            {
+                vm.Workspace.OnLineTaxClassChanged(line, line.TaxClass);
+            }
             // Any edited cell can change the debit/credit totals, so the balance is recalculated
             // after every commit.
             vm.Workspace.RecalculateCurrentEntryBalance();
