@@ -174,7 +174,7 @@ public static class TaxCalculator
                 entry.ExpireDate = ReadString(latest, "expireDate");
             }
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or NotSupportedException or UriFormatException)
         {
             if (cancellationToken.IsCancellationRequested) throw;
             return new NtaInvoiceLookupResult(true, true, canonical, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, $"形式確認済: チェックディジット一致 (Web-API 照会失敗: {ex.Message})", false);
