@@ -214,9 +214,9 @@ public class ClientSettingsLicensingJobsTests
     {
         var host = await TestAppHost.StartAsync();
         var ss = host.Main.SystemSettings;
-        const string template = "{vendor} {category} {invoice_reg_no ? '[適格]' : '[経過80%]'}";
+        const string template = "{vendor} {items}";
         ss.ApplyPolicyTemplatePresetCommand.Execute(template);
-        Assert.Equal("プレビュー出力例: 「セブン-イレブン 消耗品費 [適格]」", ss.PolicyTemplatePreviewText);
+        Assert.Equal("プレビュー出力例: 「セブン-イレブン コピー用紙・文具」", ss.PolicyTemplatePreviewText);
         ss.ApplySummaryLengthPresetCommand.Execute("32");
         ss.ApplySummaryLengthPresetCommand.Execute("長い");
         (ss.TaxRoundingOption, ss.PointHandlingMode, ss.DefaultFallbackCategory) = (ss.TaxRoundingOptions[2], ss.PointHandlingOptions[1], " 雑費 ");

@@ -76,6 +76,7 @@ public class CoreRulesAndExportTests
         Assert.Null(fallback.MatchedRule);
         Assert.Equal(("消耗品費", "現金", "課対仕入込10%区分80%", "FALLBACK"), (fallback.DebitAccount, fallback.CreditAccount, fallback.TaxClass, fallback.MatchSource));
         Assert.Equal("謎の店 品代", fallback.GeneratedSummary);
+        Assert.Equal("謎の店 品代", RuleMatcher.BuildSummary("{vendor} {items}", "謎の店", "品代"));
     }
 
     private static JournalLine Line(int no, string side, string account, decimal amount, string taxClass = "対象外") =>

@@ -357,6 +357,25 @@ public class WorkspaceJobsTests
     }
 
     [AvaloniaFact]
+    public async Task MergeAndConfirmAfterABulkRetrySaveTheReloadedEntries()
+    {
+        var (host, ws) = await StartWithReceiptsAsync();
+        var clientId = host.Main.SelectedClient!.Id;
+        await ws.BatchRetryFilteredReceiptsCommand.ExecuteAsync(null);
+
+        var (current, next) = (ws.Receipts[0], ws.Receipts[1]);
+        ws.SelectedReceipt = next; // looked at the second receipt, then back to the first
+        ws.SelectedReceipt = current;
+        await ws.MergeWithNextReceiptCommand.ExecuteAsync(null);
+        await ws.ConfirmAndNextReceiptCommand.ExecuteAsync(null);
+
+        var receipts = await Fresh(host).GetReceiptsAsync(clientId);
+        Assert.DoesNotContain(receipts, r => r.Id == next.Id);
+        Assert.Equal(ReceiptStatus.Confirmed, receipts.Single(r => r.Id == current.Id).Status);
+        Assert.Equal(4, (await Fresh(host).GetJournalEntriesAsync(clientId)).Single(e => e.ReceiptId == current.Id).Lines.Count);
+    }
+
+    [AvaloniaFact]
     public async Task J18_J19_J23_ExportAllAndOneBatchToTheChosenFile()
     {
         var (host, ws) = await StartWithReceiptsAsync();
@@ -392,6 +411,7 @@ public class WorkspaceJobsTests
         Assert.Equal(4, jobs.Count);
         Assert.Equal(batch.BatchNo, jobs.First().BatchNo);
         Assert.Equal(4, AuditLogStore.LoadAll().Count(a => a.Action == "EXPORT_YAYOI"));
+        Assert.Contains(host.Main.SystemSettings.FilteredAuditLogs, a => a.Action == "EXPORT_YAYOI" && a.EntityId == jobs.First().ExportNo);
     }
 
     [AvaloniaFact]

@@ -209,8 +209,10 @@ public partial class WorkspaceViewModel : ViewModelBase
         }
 
         var entries = await _processingService.GetJournalEntriesAsync(_activeClient.Id);
-        // Entries are reloaded in full because re-reading replaces entries on the storage side.
+        // Entries are reloaded in full, shown list included, because re-reading replaces entries on the storage side.
         _allClientEntries = entries.ToList();
+        JournalEntries.Clear();
+        foreach (var entry in entries) JournalEntries.Add(entry);
         if (SelectedReceipt != null)
         {
             SelectedEntry = _allClientEntries.FirstOrDefault(e => e.ReceiptId == SelectedReceipt.Id);

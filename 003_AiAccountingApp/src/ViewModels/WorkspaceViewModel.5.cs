@@ -629,7 +629,6 @@ public partial class WorkspaceViewModel : ViewModelBase
             FilePath = filePath
         };
         ExportJobStore.AddRecord(exportJob);
-        ExportJobRecorded?.Invoke(exportJob);
 
         AuditLogStore.Append(
             "EXPORT_YAYOI",
@@ -638,6 +637,7 @@ public partial class WorkspaceViewModel : ViewModelBase
             $"{{\"format\":\"{recordedFormat}\",\"encoding\":\"{encodingCode}\",\"vouchers\":{exportJob.VoucherCount},\"lines\":{exportJob.LineCount},\"batch\":\"{exportJob.BatchNo}\"}}",
             _activeClient.Id,
             null);
+        ExportJobRecorded?.Invoke(exportJob);
 
         LastExportedFilePath = filePath;
         StatusMessage = $"✓ 已成功导出 {recordedFormat} ({encodingCode}) 格式文件 [{exportJob.ExportNo}] ({bytes.Length} 字节): {filePath}";

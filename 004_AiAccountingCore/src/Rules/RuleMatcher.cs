@@ -260,6 +260,7 @@ public class RuleMatcher
             .Replace("{Keyword}", keyword, StringComparison.OrdinalIgnoreCase)
             .Replace("{summary}", keyword, StringComparison.OrdinalIgnoreCase)
             .Replace("{item}", keyword, StringComparison.OrdinalIgnoreCase)
+            .Replace("{items}", keyword, StringComparison.OrdinalIgnoreCase)
             .Replace("{category}", string.IsNullOrWhiteSpace(category) ? keyword : category, StringComparison.OrdinalIgnoreCase);
         // Collapses runs of whitespace left by empty substitutions into one space.
         return Regex.Replace(base_, @"\s+", " ").Trim();
