@@ -253,6 +253,7 @@ public class ClientSettingsLicensingJobsTests
 
         ss.ResetDefaultStoragePathsCommand.Execute(null);
         Assert.Equal(Path.Combine(host.DataFolder, "AiAccounting", "Attachments"), ss.AttachmentStoragePath);
+        Assert.Equal(Path.Combine(host.DataFolder, "AiAccounting", "Database", "ai_accounting_encrypted.db"), ss.LocalSqlitePath);
 
         // J47: write probe in the attachment folder; a folder under a plain file cannot be made.
         ss.TestStorageConnectionCommand.Execute(null);
@@ -261,6 +262,26 @@ public class ClientSettingsLicensingJobsTests
         ss.AttachmentStoragePath = Path.Combine(DesktopAppSystemSettings.GetDefaultSettingsFilePath(), "sub");
         ss.TestStorageConnectionCommand.Execute(null);
         Assert.StartsWith("NG", ss.StorageTestResult);
+    }
+
+    [AvaloniaFact]
+    public async Task J45_SavedStorageLocationsAreUsedAfterARestart()
+    {
+        var first = await TestAppHost.StartAsync();
+        var ss = first.Main.SystemSettings;
+        var (dbFile, files) = (Path.Combine(first.DataFolder, "moved", "books.db"), Path.Combine(first.DataFolder, "moved", "files"));
+        (ss.LocalSqlitePath, ss.AttachmentStoragePath) = (dbFile, files);
+        ss.SaveAllSettingsCommand.Execute(null);
+
+        var host = await TestAppHost.StartAsync(first.DataFolder);
+        host.Main.Workspace.CheckLicenseGate = _ => true;
+        var bytes = System.Text.Encoding.UTF8.GetBytes("文具店\n2025/06/02\n合計 ¥550");
+        await host.Main.Workspace.ImportReceiptBatchAsync([(() => Task.FromResult<Stream>(new MemoryStream(bytes)), "later.txt")]);
+
+        Assert.True(File.Exists(dbFile));
+        var receipt = Assert.Single(await host.Services.GetRequiredService<ReceiptProcessingService>().GetReceiptsAsync(host.Main.SelectedClient!.Id));
+        Assert.StartsWith(files, receipt.FilePath);
+        Assert.True(File.Exists(receipt.FilePath));
     }
 
     [AvaloniaFact]

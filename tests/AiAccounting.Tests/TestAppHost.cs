@@ -15,9 +15,10 @@ public sealed class TestAppHost
     public required IServiceProvider Services { get; init; }
     public required MainWindowViewModel Main { get; init; }
 
-    public static async Task<TestAppHost> StartAsync()
+    /// <summary>Starts on a fresh data folder, or again on the given one.</summary>
+    public static async Task<TestAppHost> StartAsync(string? dataFolder = null)
     {
-        var dataFolder = TestEnvironment.UseFreshDataFolder();
+        dataFolder ??= TestEnvironment.UseFreshDataFolder();
         var collection = new ServiceCollection();
         AiAccounting.App.App.ConfigureServices(collection);
         var services = collection.BuildServiceProvider();

@@ -18,16 +18,17 @@ public class StorageConfiguration
 public static class StorageConfigurationHelper
 {
     /// <summary>
-    /// %LOCALAPPDATA%/AiAccounting/Database/ai_accounting_encrypted.db と Attachments フォルダ、
+    /// システム設定に保存された SQLite ファイルと証憑フォルダ（空欄なら
+    /// %LOCALAPPDATA%/AiAccounting/Database/ai_accounting_encrypted.db と Attachments フォルダ）、
     /// ローカルマスターキーを使う標準構成。
     /// </summary>
     public static StorageConfiguration CreateDefaultLocalConfiguration()
     {
-        string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AiAccounting");
+        var settings = DesktopAppSystemSettings.LoadOrDefault();
         return new StorageConfiguration
         {
-            DatabaseFilePath = Path.Combine(root, "Database", "ai_accounting_encrypted.db"),
-            AttachmentRootDirectory = Path.Combine(root, "Attachments"),
+            DatabaseFilePath = settings.LocalSqlitePath,
+            AttachmentRootDirectory = settings.AttachmentStoragePath,
             MasterKey = DesktopAppSystemSettings.GetOrCreateLocalMasterKey()
         };
     }

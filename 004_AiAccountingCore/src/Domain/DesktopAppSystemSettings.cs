@@ -93,7 +93,7 @@ public sealed class DesktopAppSystemSettings
     {
         string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AiAccounting");
         if (!onlyBlank || string.IsNullOrWhiteSpace(settings.LocalSqlitePath))
-            settings.LocalSqlitePath = Path.Combine(root, "Database");
+            settings.LocalSqlitePath = Path.Combine(root, "Database", "ai_accounting_encrypted.db");
         if (!onlyBlank || string.IsNullOrWhiteSpace(settings.AttachmentStoragePath))
             settings.AttachmentStoragePath = Path.Combine(root, "Attachments");
         if (!onlyBlank || string.IsNullOrWhiteSpace(settings.HotFolderScannerPath))
