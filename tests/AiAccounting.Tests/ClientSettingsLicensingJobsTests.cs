@@ -275,8 +275,7 @@ public class ClientSettingsLicensingJobsTests
 
         var host = await TestAppHost.StartAsync(first.DataFolder);
         host.Main.Workspace.CheckLicenseGate = _ => true;
-        var bytes = System.Text.Encoding.UTF8.GetBytes("文具店\n2025/06/02\n合計 ¥550");
-        await host.Main.Workspace.ImportReceiptBatchAsync([(() => Task.FromResult<Stream>(new MemoryStream(bytes)), "later.txt")]);
+        await host.Main.Workspace.ImportReceiptBatchAsync([WorkspaceJobsTests.Text("later.txt", "文具店\n2025/06/02\n合計 ¥550")]);
 
         Assert.True(File.Exists(dbFile));
         var receipt = Assert.Single(await host.Services.GetRequiredService<ReceiptProcessingService>().GetReceiptsAsync(host.Main.SelectedClient!.Id));

@@ -27,7 +27,7 @@ public class WorkspaceJobsTests
     private const string Taxi = "タクシー東京\n2025/05/13\n乗車料金\n合計 2,200円";
     private const string Abc = "ABC商事\n2025/05/14\n登録番号 T7123456789012\n事務用品\n合計 ¥3,300";
 
-    private static (Func<Task<Stream>> Open, string FileName) Text(string name, string content)
+    internal static (Func<Task<Stream>> Open, string FileName) Text(string name, string content)
     {
         var bytes = Encoding.UTF8.GetBytes(content);
         return (() => Task.FromResult<Stream>(new MemoryStream(bytes)), name);
