@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -111,6 +112,9 @@ public static class AuditLogStore
         string json = JsonSerializer.Serialize(logs.Take(500).ToList(), options);
         File.WriteAllText(path, json);
     }
+
+    /// <summary>Escapes a value for a JSON string in a diff summary; Japanese text stays readable.</summary>
+    public static string JsonText(string? value) => JsonEncodedText.Encode(value ?? string.Empty, JavaScriptEncoder.UnsafeRelaxedJsonEscaping).ToString();
 
     public static AuditLogRecord Append(string action, string entityType, string entityId, string diffSummary, Guid? clientId = null, string? actorName = null)
     {
