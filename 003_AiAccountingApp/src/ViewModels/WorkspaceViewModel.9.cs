@@ -154,9 +154,10 @@ public partial class WorkspaceViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            // The failure status is set only in memory and is never saved. A reload or restart
-            // shows the last saved status, which is "OCR 再実行中".
+            // The failure status is saved, so a reload or restart shows "OCR 再実行失敗" instead
+            // of the interim "OCR 再実行中".
             UpdateReceiptStatus(SelectedReceipt, 0.3, "OCR 再実行失敗");
+            await SaveProcessedReceiptAsync(SelectedReceipt, CancellationToken.None);
             StatusMessage = $"OCR 再実行に失敗しました: {ex.Message}";
         }
     }
@@ -185,6 +186,7 @@ public partial class WorkspaceViewModel : ViewModelBase
                 if (idx >= 0)
                 {
                     var current = batch.PendingReceipts[idx];
+                    var next = batch.PendingReceipts[idx + 1];
 
                     // Update journal lines to point to the remaining receipt
                     var allLines = _lastUnpagedFilteredLines.Concat(_lastUnpagedPostedLines).ToList();
@@ -192,7 +194,7 @@ public partial class WorkspaceViewModel : ViewModelBase
                     {
                         if (line.ReceiptId == current.Id)
                         {
-                            line.ReceiptId = current.Id;
+                            line.ReceiptId = next.Id;
                         }
                     }
 
@@ -201,7 +203,7 @@ public partial class WorkspaceViewModel : ViewModelBase
                     {
                         if (line.ReceiptId == current.Id)
                         {
-                            line.ReceiptId = current.Id;
+                            line.ReceiptId = next.Id;
                         }
                     }
 
@@ -326,7 +328,7 @@ public partial class WorkspaceViewModel : ViewModelBase
                     if (resolvedPath == null || !File.Exists(resolvedPath))
                     {
                         // The "file missing" status is immediately overwritten by the catch below
-                        // with "一括 OCR 再実行失敗". Neither status is saved.
+                        // with "一括 OCR 再実行失敗", which is the status that is saved.
                         UpdateReceiptStatus(receipt, 0.1, "再実行失敗 (ファイル紛失)");
                         throw new FileNotFoundException($"処理対象の帳票ファイル '{receipt.OriginalFileName}' が見つかりません。", receipt.ProcessedFilePath);
                     }
@@ -362,6 +364,7 @@ public partial class WorkspaceViewModel : ViewModelBase
                     // A failure on one receipt marks only that receipt and the loop goes on. Only
                     // successes are counted in completedCount.
                     UpdateReceiptStatus(receipt, 0.3, "一括 OCR 再実行失敗");
+                    await SaveProcessedReceiptAsync(receipt, CancellationToken.None);
                     continue; // Continue with next receipts
                 }
                 finally
@@ -442,10 +445,10 @@ public partial class WorkspaceViewModel : ViewModelBase
             return;
         }
 
-        // Every row in ReceiptRows is saved with the same voucher lines, not just the selected
-        // receipt. The selected receipt is used only when the list is empty.
-        var allReceipts = ReceiptRows?.ToList() ?? new List<Receipt>();
-        if (allReceipts.Count == 0 && selected != null)
+        // Only the selected receipt is saved with the voucher lines. The other rows in ReceiptRows
+        // keep their own journals.
+        var allReceipts = new List<Receipt>();
+        if (selected != null)
         {
             allReceipts = new List<Receipt> { selected };
         }
@@ -682,6 +685,7 @@ public partial class WorkspaceViewModel : ViewModelBase
             return;
         }
 
+        _annotationPaths.RemoveAt(_annotationPaths.Count - 1);
         LoadAnnotationImage(); // Redraw
         StatusMessage = "直前の注釈を取り消しました。";
     }
@@ -691,6 +695,7 @@ public partial class WorkspaceViewModel : ViewModelBase
     {
         if (SelectedReceipt is null) return;
 
+        _annotationPaths.Clear();
         AnnotationImageSource = null;
         StatusMessage = "画像上の注釈をすべて消去しました。";
     }
@@ -708,9 +713,9 @@ public partial class WorkspaceViewModel : ViewModelBase
             var exportLines = await ResolveBatchExportLinesAsync(batchRow.Batch, sourceLines, CancellationToken.None);
 
             var generatedAiRows = new List<JournalLine>();
-            // The grouping key can be null, so those groups are filtered out before the receipt is
-            // used.
-            foreach (var (receipt, lines) in exportLines.GroupBy(l => l.Receipt!).Where(g => g.Key != null).Select(g => (g.Key!, g.ToList())))
+            // Each pending receipt of the batch is paired with its export lines, so a receipt that
+            // has no lines gets an AI-inferred row.
+            foreach (var (receipt, lines) in batchRow.PendingReceipts.Select(r => (r, exportLines.Where(l => l.ReceiptId == r.Id).ToList())))
             {
                 if (lines.Count == 0)
                 {
@@ -852,9 +857,10 @@ public partial class WorkspaceViewModel : ViewModelBase
         var path = MonitoredHotFolderPath;
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path))
         {
-            // This throws instead of setting a status message when no monitored folder is
+            // A status message is shown instead of opening a folder when no monitored folder is
             // available.
-            throw new InvalidOperationException("受領箱ファイルのパスが取得できません。");
+            StatusMessage = "受領箱ファイルのパスが取得できません。";
+            return;
         }
 
         var processedPath = HotFolderMonitorService.GetProcessedFolderPath(path);
