@@ -117,7 +117,7 @@ public class ChartAndRulesJobsTests
         var saved = await SavedAccountsAsync(host);
         Assert.Equal(22, saved.Count);
         Assert.Equal(("研修費", "課対仕入込10%適格"), saved.Where(a => a.Code == "651").Select(a => (a.Name, a.YayoiTaxClass)).Single());
-        Assert.Equal("事務用消耗品費", saved.Single(a => a.Code == "613").Name);
+        Assert.Equal(("事務用消耗品費", "課対仕入内10%適格", "課対仕入内10%適格"), saved.Where(a => a.Code == "613").Select(a => (a.Name, a.YayoiTaxClass, a.FreeeTaxCode)).Single());
         Assert.DoesNotContain(saved, a => a.Code == "999" || a.Name == "名称のみ");
         Assert.Equal(22, host.Main.ChartOfAccounts.Accounts.Count);
     }
@@ -171,9 +171,15 @@ public class ChartAndRulesJobsTests
         Assert.Equal(("5000", "福利厚生費", "変更を保存"), (rules.FormMinAmountText, rules.FormDebitDisplayLabel, rules.FormSubmitButtonText));
         rules.SelectedScopeOption = rules.ScopeOptionItems.Single(o => o.Value == "CLIENT");
         rules.ClearCreditAccountCommand.Execute(null);
+        rules.SelectedTaxRateOption = rules.TaxRateOptionItems.Single(o => o.Value == "8%");
         await rules.SaveFormRuleCommand.ExecuteAsync(null);
         saved = (await SavedRulesAsync(host)).Single(r => r.Id == saved.Id);
-        Assert.Equal(("CLIENT", "", ""), (saved.ScopeType, saved.IndustryType, saved.CreditAccount));
+        Assert.Equal(("CLIENT", "", "", "課対仕入込8%適格"), (saved.ScopeType, saved.IndustryType, saved.CreditAccount, saved.TaxClass));
+
+        rules.OpenEditRuleCommand.Execute(rules.Rules.Single(r => r.Id == saved.Id));
+        rules.SelectedTaxRateOption = rules.TaxRateOptionItems.Single(o => o.Value == "5%");
+        await rules.SaveFormRuleCommand.ExecuteAsync(null);
+        Assert.Equal("課対仕入込5%適格", (await SavedRulesAsync(host)).Single(r => r.Id == saved.Id).TaxClass);
 
         rules.OpenEditRuleCommand.Execute(rules.Rules[0]);
         rules.CancelFormCommand.Execute(null);

@@ -191,7 +191,7 @@ public partial class ChartOfAccountsViewModel : ViewModelBase
                 // class, both here and when adding.
                 existing.FreeeTaxCode = NewAccountTaxClass.Trim();
                 await _service.UpdateAccountAsync(existing);
-                AuditLogStore.Append("COA_UPDATED", "coa", existing.Code, $"{{\"name\":\"{existing.Name}\",\"taxClass\":\"{existing.YayoiTaxClass}\"}}", clientId: _clientId, actorName: null);
+                AuditLogStore.Append("COA_UPDATED", "coa", existing.Code, $"{{\"name\":\"{AuditLogStore.JsonText(existing.Name)}\",\"taxClass\":\"{AuditLogStore.JsonText(existing.YayoiTaxClass)}\"}}", clientId: _clientId, actorName: null);
                 CoaStatusMessage = $"✓ 勘定科目 [{existing.Code} {existing.Name}] を更新しました。";
             }
             // Edit mode ends even when the account is no longer in the list, so a vanished id does
@@ -219,7 +219,7 @@ public partial class ChartOfAccountsViewModel : ViewModelBase
             // Each new account also goes into _allAccounts, so a later row in the same file with
             // the same code updates it and does not add it twice.
             _allAccounts.Add(account);
-            AuditLogStore.Append("COA_UPDATED", "coa", account.Code, $"{{\"action\":\"CREATED\",\"name\":\"{account.Name}\"}}", clientId: _clientId, actorName: null);
+            AuditLogStore.Append("COA_UPDATED", "coa", account.Code, $"{{\"action\":\"CREATED\",\"name\":\"{AuditLogStore.JsonText(account.Name)}\"}}", clientId: _clientId, actorName: null);
             CoaStatusMessage = $"✓ 新規勘定科目 [{account.Code} {account.Name}] を追加しました。";
         }
 
@@ -240,7 +240,7 @@ public partial class ChartOfAccountsViewModel : ViewModelBase
         account.IsActive = !account.IsActive;
         await _service.UpdateAccountAsync(account);
         ApplyFilter();
-        AuditLogStore.Append("COA_UPDATED", "coa", account.Code, $"{{\"name\":\"{account.Name}\",\"isActive\":{account.IsActive.ToString().ToLowerInvariant()}}}", clientId: _clientId, actorName: null);
+        AuditLogStore.Append("COA_UPDATED", "coa", account.Code, $"{{\"name\":\"{AuditLogStore.JsonText(account.Name)}\",\"isActive\":{account.IsActive.ToString().ToLowerInvariant()}}}", clientId: _clientId, actorName: null);
         CoaStatusMessage = account.IsActive
             ? $"▶ 勘定科目 [{account.Code} {account.Name}] を「有効」に再開しました。"
             : $"⏸ 勘定科目 [{account.Code} {account.Name}] を「停止中」に変更しました。";
@@ -285,6 +285,7 @@ public partial class ChartOfAccountsViewModel : ViewModelBase
                 existing.Name = name;
                 existing.Category = category;
                 existing.YayoiTaxClass = yayoiTax;
+                existing.FreeeTaxCode = yayoiTax;
                 await _service.UpdateAccountAsync(existing);
             }
             else

@@ -193,7 +193,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
         // The list is re-filtered so that rows show the new status.
         ApplyClientListFilter();
         ClientUpdated?.Invoke(target);
-        AuditLogStore.Append("CLIENT_UPDATED", "client", target.CompanyCode, $"{{\"name\":\"{target.Name}\",\"status\":\"{target.Status}\"}}", target.Id);
+        AuditLogStore.Append("CLIENT_UPDATED", "client", target.CompanyCode, $"{{\"name\":\"{AuditLogStore.JsonText(target.Name)}\",\"status\":\"{target.Status}\"}}", target.Id);
         SaveStatusMessage = target.Status == "ACTIVE" ? $"▶ 顧問先 [{target.Name}] のステータスを「有効 (ACTIVE)」に再開しました。" : $"⏸ 顧問先 [{target.Name}] のステータスを「停止中 (SUSPENDED)」に変更しました。";
     }
 
@@ -425,7 +425,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
         ApplyClientListFilter();
         ClientUpdated?.Invoke(_boundClient);
 
-        AuditLogStore.Append("CLIENT_UPDATED", "client", _boundClient.CompanyCode, $"{{\"name\":\"{_boundClient.Name}\",\"taxSystem\":\"{_boundClient.TaxSystem}\",\"yayoi\":\"{_boundClient.YayoiTargetEdition}\"}}", _boundClient.Id);
+        AuditLogStore.Append("CLIENT_UPDATED", "client", _boundClient.CompanyCode, $"{{\"name\":\"{AuditLogStore.JsonText(_boundClient.Name)}\",\"taxSystem\":\"{_boundClient.TaxSystem}\",\"yayoi\":\"{_boundClient.YayoiTargetEdition}\"}}", _boundClient.Id);
         SaveStatusMessage = $"✓ 已保存顾问先 [{_boundClient.Name}] 的全部设置（税制: {_boundClient.TaxSystem} | 弥生: {_boundClient.YayoiTargetEdition}）";
     }
 

@@ -524,11 +524,12 @@ namespace AiAccounting.App.ViewModels
 
                 int archivedOk = 0;
                 int archivedErr = 0;
+                int archiveFailed = 0;
                 var touchedClientNames = new List<string>();
 
-                // The whole import runs inside one UI-thread callback, so archivedOk, archivedErr
-                // and touchedClientNames are only written from the per-file callbacks and read in
-                // the summary after every group has been awaited.
+                // The whole import runs inside one UI-thread callback, so archivedOk, archivedErr,
+                // archiveFailed and touchedClientNames are only written from the per-file callbacks
+                // and read in the summary after every group has been awaited.
                 await Dispatcher.UIThread.InvokeAsync(async () =>
                 {
                     SystemSettings.HotFolderLastActionText = $"⏳ [{DateTime.Now:HH:mm:ss}] Hot Folder から未処理ファイル {routedPendingFiles.Count} 件を顧問先別に取込・当日バッチへ統合中...";
@@ -574,7 +575,10 @@ namespace AiAccounting.App.ViewModels
                                     archivedErr++;
                                 }
                             }
-                            catch { }
+                            catch
+                            {
+                                archiveFailed++;
+                            }
                             SystemSettings.RefreshHotFolderStats(_hotFolderMonitor.IsMonitoring);
                         });
                     }
@@ -586,9 +590,18 @@ namespace AiAccounting.App.ViewModels
                     // summary time, so a pass that runs across midnight can name a different day
                     // than the archive step used.
                     string actionMsg = $"✓ [{DateTime.Now:HH:mm:ss}] Hot Folder 取込完了 ({clientNames}): 成功 {archivedOk} 件を当日未完了バッチへ統合し、Processed/{DateTime.Now:yyyy-MM-dd}/ へ移動しました" +
-                                        (archivedErr > 0 ? $"（エラー {archivedErr} 件は Error/ へ移動）" : "。");
+                                        (archivedErr > 0 ? $"（エラー {archivedErr} 件は Error/ へ移動）" : "。") +
+                                        (archiveFailed > 0 ? $" ⚠ {archiveFailed} 件は移動できず Hot Folder に残っています（再取込を防ぐため手動で移動してください）。" : string.Empty);
                     SystemSettings.HotFolderLastActionText = actionMsg;
                     SystemSettings.StatusBanner = actionMsg;
+                });
+            }
+            catch (Exception ex)
+            {
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    SystemSettings.HotFolderLastActionText = $"✗ [{DateTime.Now:HH:mm:ss}] Hot Folder 取込エラー: {ex.Message}";
+                    SystemSettings.StatusBanner = SystemSettings.HotFolderLastActionText;
                 });
             }
             finally
@@ -600,8 +613,8 @@ namespace AiAccounting.App.ViewModels
         /// <summary>
         /// Retries while the scanner may still hold the file open or has not written any bytes yet.
         /// An IOException on attempts 0 to 4 waits 300 ms and retries; on attempt 5 the filter
-        /// fails, so the exception propagates to the caller. An empty read is retried with no
-        /// delay.
+        /// fails, so the exception propagates to the caller. An empty read also waits 300 ms before
+        /// the next try.
         /// </summary>
         private static async Task<System.IO.Stream> OpenStableFileStreamAsync(string filePath)
         {
@@ -614,6 +627,7 @@ namespace AiAccounting.App.ViewModels
                     {
                         return new System.IO.MemoryStream(bytes);
                     }
+                    await Task.Delay(300);
                 }
                 catch (System.IO.IOException) when (attempt < 5)
                 {

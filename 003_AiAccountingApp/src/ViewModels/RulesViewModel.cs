@@ -573,7 +573,8 @@ public partial class RulesViewModel : ViewModelBase
         var taxClass = FormTaxRateOverride switch
         {
             "8%軽" => "課対仕入込軽減8%適格",
-            "8%" => "課対仕入込軽減8%適格",
+            "8%" => "課対仕入込8%適格",
+            "5%" => "課対仕入込5%適格",
             "非課税" => "非課税仕入",
             "対象外" => "対象外",
             _ => "課対仕入込10%適格"

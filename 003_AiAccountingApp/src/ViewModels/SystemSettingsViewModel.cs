@@ -490,7 +490,7 @@ public partial class SystemSettingsViewModel : ViewModelBase
         Users.Add(usr);
         // The whole list is written back, not just the new record.
         DesktopUserStore.SaveAll(Users);
-        AuditLogStore.Append("USER_UPDATED", "user", usr.Username, $"{{\"action\":\"CREATED\",\"displayName\":\"{usr.DisplayName}\",\"role\":\"{usr.Role}\"}}");
+        AuditLogStore.Append("USER_UPDATED", "user", usr.Username, $"{{\"action\":\"CREATED\",\"displayName\":\"{AuditLogStore.JsonText(usr.DisplayName)}\",\"role\":\"{usr.Role}\"}}");
         RefreshAuditLogs();
         NewUsername = string.Empty;
         NewUserDisplayName = string.Empty;

@@ -255,6 +255,7 @@ public partial class MainWindow : Window
         {
             if (f.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
             {
+                int zipFirstItem = batchItems.Count;
                 try
                 {
                     await using var zipStream = await f.OpenReadAsync();
@@ -284,9 +285,12 @@ public partial class MainWindow : Window
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
-                    batchItems.Add((() => f.OpenReadAsync(), f.Name));
+                    // A damaged archive drops the entries read so far and becomes one item whose
+                    // opener throws, so the import counts it as a failed file.
+                    batchItems.RemoveRange(zipFirstItem, batchItems.Count - zipFirstItem);
+                    batchItems.Add((() => Task.FromException<Stream>(ex), f.Name));
                 }
             }
             else
