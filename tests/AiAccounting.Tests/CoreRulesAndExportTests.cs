@@ -4,6 +4,9 @@ using AiAccounting.Core.Confidence;
 using AiAccounting.Core.Domain;
 using AiAccounting.Core.Exports;
 using AiAccounting.Core.Rules;
+using AiAccounting.Core.Services;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace AiAccounting.Tests;
@@ -77,6 +80,51 @@ public class CoreRulesAndExportTests
         Assert.Equal(("消耗品費", "現金", "課対仕入込10%区分80%", "FALLBACK"), (fallback.DebitAccount, fallback.CreditAccount, fallback.TaxClass, fallback.MatchSource));
         Assert.Equal("謎の店 品代", fallback.GeneratedSummary);
         Assert.Equal("謎の店 品代", RuleMatcher.BuildSummary("{vendor} {items}", "謎の店", "品代"));
+    }
+
+    [Fact]
+    public void StandardUtilityRuleTakesTheStandardRate()
+    {
+        var r = Match("東京電力エナジーパートナー", 11000, StandardRulesCatalog.CreateStandardRules(Guid.NewGuid()));
+        Assert.Equal(("R02", "水道光熱費", "課対仕入込10%適格"), (r.MatchedRule?.RuleKey, r.DebitAccount, r.TaxClass));
+    }
+
+    [AvaloniaFact]
+    public async Task ReprocessingAReceiptOfALockedPeriodIsRefused()
+    {
+        var host = await TestAppHost.StartAsync();
+        var rps = host.Services.GetRequiredService<ReceiptProcessingService>();
+        var client = host.Main.SelectedClient!;
+        var receipt = (await rps.ProcessAndSaveReceiptAsync(client, new MemoryStream(Encoding.UTF8.GetBytes("タクシー東京\n2025/05/13\n乗車料金\n合計 2,200円")), "taxi.txt")).Receipt;
+        receipt.TotalAmount = 2000m; // corrected by hand, then May is closed
+        await rps.SaveReceiptAsync(receipt);
+        client.LockPeriod("2025-05");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rps.ReprocessExistingReceiptAsync(client, receipt));
+        Assert.Equal(2000m, receipt.TotalAmount);
+    }
+
+    [Fact]
+    public void AStoreFileThatCannotBeReadIsKeptAsideBeforeTheNextSave()
+    {
+        var config = Path.Combine(TestEnvironment.UseFreshDataFolder(), "AiAccounting", "Config");
+        Directory.CreateDirectory(config);
+        const string CutOff = "[{\"Id\":\"5f0c"; // a file left half-written
+        var saves = new (string File, Action Save)[]
+        {
+            ("audit_logs.json", () => AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", "r1", "{}")),
+            ("desktop_users.json", () => DesktopUserStore.LoadAll()),
+            ("receipt_annotations.json", () => ReceiptAnnotationStore.SaveForReceipt(Guid.NewGuid(), [])),
+            ("export_jobs.json", () => ExportJobStore.AddRecord(new ExportJobRecord())),
+            ("upload_batches.json", () => UploadBatchStore.SaveAll(UploadBatchStore.LoadAll())),
+            ("system_settings.json", () => DesktopAppSystemSettings.LoadOrDefault().Save()),
+        };
+        foreach (var (file, save) in saves)
+        {
+            File.WriteAllText(Path.Combine(config, file), CutOff);
+            save();
+            Assert.Contains(Directory.GetFiles(config, file + ".*"), f => File.ReadAllText(f) == CutOff);
+        }
     }
 
     private static JournalLine Line(int no, string side, string account, decimal amount, string taxClass = "対象外") =>

@@ -99,6 +99,8 @@ public static class AuditLogStore
         }
         catch
         {
+            // An unreadable or malformed file is kept aside, so that the next save cannot overwrite it.
+            File.Move(path, $"{path}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
         }
 
         return new List<AuditLogRecord>();

@@ -61,7 +61,8 @@ public sealed class DesktopAppSystemSettings
     public static string GetDefaultSettingsFilePath() => Path.Combine(ConfigDirectory(), "system_settings.json");
 
     /// <summary>
-    /// A missing or unreadable file gives the defaults with the standard paths filled in.
+    /// A missing or unreadable file gives the defaults with the standard paths filled in; an
+    /// unreadable file is moved aside first.
     /// </summary>
     public static DesktopAppSystemSettings LoadOrDefault()
     {
@@ -76,6 +77,8 @@ public sealed class DesktopAppSystemSettings
         }
         catch
         {
+            // An unreadable or malformed file is kept aside, so that the next save cannot overwrite it.
+            File.Move(GetDefaultSettingsFilePath(), $"{GetDefaultSettingsFilePath()}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
         }
         settings ??= new DesktopAppSystemSettings();
         PopulateDefaultPaths(settings, onlyBlank: true);

@@ -42,7 +42,7 @@ public sealed class DesktopUserRecord : INotifyPropertyChanged
             OnPropertyChanged(nameof(ToggleButtonText));
         }
     }
-    public DateTime? LastLoginAt { get; set; } = DateTime.Now;
+    public DateTime? LastLoginAt { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.Now;
     public string PasswordHash { get; set; } = string.Empty;
 
@@ -145,6 +145,8 @@ public static class DesktopUserStore
         }
         catch
         {
+            // An unreadable or malformed file is kept aside, so that the next save cannot overwrite it.
+            File.Move(path, $"{path}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
         }
 
         // Khởi tạo tài khoản Administrator mặc định khi phần mềm mới chạy lần đầu

@@ -62,13 +62,15 @@ public static class ExportJobStore
             if (File.Exists(path))
             {
                 string json = File.ReadAllText(path);
-                // A malformed file or a JSON null both give an empty list, so a later AddRecord
-                // rewrites the file with only the new record.
+                // A JSON null gives an empty list; a malformed file is moved aside below, so a
+                // later AddRecord does not overwrite it.
                 return JsonSerializer.Deserialize<List<ExportJobRecord>>(json) ?? new List<ExportJobRecord>();
             }
         }
         catch
         {
+            // An unreadable or malformed file is kept aside, so that the next save cannot overwrite it.
+            File.Move(path, $"{path}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
         }
         return new List<ExportJobRecord>();
     }

@@ -23,8 +23,8 @@ public static class ReceiptAnnotationStore
     /// </summary>
     public static List<ReceiptAnnotationItem> LoadAll()
     {
-        // Any unreadable, missing or malformed file yields an empty list instead of throwing, so
-        // callers never see a storage error.
+        // A missing file yields an empty list; an unreadable or malformed one is moved aside first
+        // and then also yields an empty list.
         string filePath = GetStoreFilePath();
         try
         {
@@ -37,7 +37,8 @@ public static class ReceiptAnnotationStore
         }
         catch
         {
-            // Ignore file issues
+            // An unreadable or malformed file is kept aside, so that the next save cannot overwrite it.
+            File.Move(filePath, $"{filePath}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
         }
         return new List<ReceiptAnnotationItem>();
     }
@@ -65,8 +66,8 @@ public static class ReceiptAnnotationStore
         string filePath = GetStoreFilePath();
         var options = new JsonSerializerOptions { WriteIndented = true };
         string json = JsonSerializer.Serialize(all, options);
-        // The whole file is rewritten from the loaded list, so a read failure in LoadAll leaves an
-        // empty list here and the save overwrites the other receipts' notes.
+        // The whole file is rewritten from the loaded list; a file that LoadAll could not read has
+        // already been moved aside, so the save does not overwrite the other receipts' notes.
         File.WriteAllText(filePath, json);
     }
 }

@@ -50,6 +50,8 @@ public static class UploadBatchStore
         }
         catch
         {
+            // An unreadable or malformed file is kept aside, so that the next save cannot overwrite it.
+            File.Move(path, $"{path}.{DateTime.Now:yyyyMMddHHmmss}.unreadable");
         }
         return new List<UploadBatchRecord>();
     }

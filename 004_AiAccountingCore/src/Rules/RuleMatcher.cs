@@ -104,12 +104,12 @@ public class RuleMatcher
         string resolvedCredit = !string.IsNullOrWhiteSpace(matchedCategoryRule?.CreditAccount) ? matchedCategoryRule.CreditAccount.Trim() : !string.IsNullOrWhiteSpace(suggestedCreditAccount) ? suggestedCreditAccount.Trim() : fallbackCreditAccount!;
         // A keyword-rule debit outranks the suggested debit; a blank suggestion leaves it null and
         // the category or default path is used.
-        string? targetDebit = matchedKeywordRule?.DebitAccount?.Trim() ?? (!string.IsNullOrWhiteSpace(suggestedDebitAccount) ? suggestedDebitAccount.Trim() : null);
+        string? targetDebit = !string.IsNullOrWhiteSpace(matchedKeywordRule?.DebitAccount) ? matchedKeywordRule.DebitAccount.Trim() : (!string.IsNullOrWhiteSpace(suggestedDebitAccount) ? suggestedDebitAccount.Trim() : null);
 
         if (!string.IsNullOrWhiteSpace(targetDebit))
         {
             // Records whether the debit came from a keyword rule or from the suggestion.
-            string matchSrc = matchedKeywordRule != null ? "FORCED_KEYWORD" : "AI_RECOMMENDED";
+            string matchSrc = !string.IsNullOrWhiteSpace(matchedKeywordRule?.DebitAccount) ? "FORCED_KEYWORD" : "AI_RECOMMENDED";
 
             var ruleGroup = rules.Where(r => !string.Equals(r.MatchField, "CATEGORY", StringComparison.OrdinalIgnoreCase) && 
                                               string.Equals(r.DebitAccount?.Trim(), targetDebit, StringComparison.OrdinalIgnoreCase)).ToList();

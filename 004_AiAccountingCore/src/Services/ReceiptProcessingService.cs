@@ -194,6 +194,12 @@ public class ReceiptProcessingService
     /// </summary>
     public async Task<bool> ReprocessExistingReceiptAsync(ClientCompany client, Receipt receipt, CancellationToken cancellationToken = default)
     {
+        // 封開（ロック）チェック：ロック済み期間の証憑と仕訳は書き換えない
+        if (client.IsPeriodLocked(receipt.TransactionDate))
+        {
+            throw new InvalidOperationException($"期间 {receipt.TransactionDate:yyyy-MM} 已处于封账锁定状态，禁止新增或修改凭证。");
+        }
+
         var rawBytes = await LoadReceiptAttachmentBytesAsync(receipt, cancellationToken);
         // If the attachment cannot be read, the receipt is only flagged for review and false is
         // returned. No data is re-extracted.
@@ -222,6 +228,12 @@ public class ReceiptProcessingService
 
         using var ms = new MemoryStream(rawBytes);
         var extraction = await _extractor.ExtractReceiptAsync(ms, receipt.OriginalFileName, clientContext, cancellationToken);
+
+        // 封開（ロック）チェック
+        if (client.IsPeriodLocked(extraction.TransactionDate))
+        {
+            throw new InvalidOperationException($"期间 {extraction.TransactionDate:yyyy-MM} 已处于封账锁定状态，禁止新增或修改凭证。");
+        }
 
         var ntaLookup = await TaxCalculator.VerifyTNumberViaNtaWebApiAsync(extraction.InvoiceNumber, extraction.TransactionDate, sysSettings.NtaWebApiAppId, _unitOfWork, cancellationToken);
         var isQualified = ntaLookup.IsRegisteredActive;
