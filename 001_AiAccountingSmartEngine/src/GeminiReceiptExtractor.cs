@@ -181,7 +181,7 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
     private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int TotalTokens)> RequestGeminiAsync(string base64Image, string coaContext, CancellationToken cancellationToken)
     {
         var modelName = string.IsNullOrWhiteSpace(ModelName) ? "gemini-3.1-flash-lite-preview" : ModelName.Trim();
-        var url = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={ApiKey}";
+        var url = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={Uri.EscapeDataString(ApiKey!.Trim())}";
 
         var requestBody = new
         {

@@ -29,7 +29,9 @@ public class SmartEngineTests
     private static readonly ClientCompanyContext Context = new(Guid.NewGuid(), "株式会社サンプル商事", "原則課税",
         TaxRoundingMode.Floor, new[] { "消耗品費", "会議費" }, Array.Empty<string>());
 
-    private static MemoryStream TextStream() => new(Encoding.UTF8.GetBytes(TextReceipt));
+    private static MemoryStream TextStream() => Text(TextReceipt);
+
+    private static MemoryStream Text(string receipt) => new(Encoding.UTF8.GetBytes(receipt));
 
     private static void AssertReadsTextReceipt(ReceiptExtractionResult r)
     {
@@ -53,6 +55,20 @@ public class SmartEngineTests
         AssertReadsTextReceipt(r);
         Assert.Equal(0.96m, r.OcrConfidence);
         Assert.Equal(new[] { (1100m, 0.10m, false), (540m, 0.08m, true) }, r.Items.Select(i => (i.Amount, i.TaxRate, i.IsReducedTaxRate)));
+
+        // A small receipt: each rate line gives the tax-inclusive amount and the tax inside it.
+        var small = await router.ExtractReceiptAsync(Text("まるやストア\nボールペン ¥220\n※おにぎり ¥108\n"
+            + "10%対象 ¥220 (内消費税 ¥20)\n8%対象 ¥108 (内消費税 ¥8)\n合計 ¥328\n"), "small.txt", Context);
+        Assert.Equal((328m, 200m, 20m, 100m, 8m), (small.TotalAmount, small.Tax10BaseAmount, small.Tax10TaxAmount, small.Tax8BaseAmount, small.Tax8TaxAmount));
+
+        // A subtotal line above the total.
+        var subtotal = await router.ExtractReceiptAsync(Text("CAFE BLUE\nコーヒー ¥500\nSubtotal ¥500\n消費税 ¥50\nTotal ¥550\n"), "cafe.txt", Context);
+        Assert.Equal((550m, 500m, 50m), (subtotal.TotalAmount, subtotal.Tax10BaseAmount, subtotal.Tax10TaxAmount));
+
+        // Both rate markers, but each rate line shows one amount only: no split, and not all at 8%.
+        var unsplit = await router.ExtractReceiptAsync(Text("まるやストア\nボールペン ¥1,100\n※お茶 ¥108\n"
+            + "10%対象 ¥1,100\n8%対象 ¥108\n合計 ¥1,208\n"), "unsplit.txt", Context);
+        Assert.Equal((1208m, 1099m, 109m, 0m, 0m), (unsplit.TotalAmount, unsplit.Tax10BaseAmount, unsplit.Tax10TaxAmount, unsplit.Tax8BaseAmount, unsplit.Tax8TaxAmount));
     }
 
     [Fact]
@@ -73,6 +89,22 @@ public class SmartEngineTests
         // block from the file name, laid on the 1600-px page the preprocessor made.
         Assert.Equal(("まるや ストア 0615", 0.45m, 0m), (r.VendorName, r.OcrConfidence, r.TotalAmount));
         Assert.Equal((96.0, 1120.0), (r.BoundingBoxes.Single().X, r.BoundingBoxes.Single().Width));
+
+        // With the OCR tool installed in the user's home folder, its output is read instead.
+        var home = Environment.GetEnvironmentVariable("HOME");
+        var tool = Path.Combine(host.DataFolder, "home", "ralrefen_apple_intelligence", "ios_ralrefen_ocr", ".venv", "bin", "ralrefen-vision-ocr");
+        Directory.CreateDirectory(Path.GetDirectoryName(tool)!);
+        File.WriteAllText(tool, "print('まるやストア\\n合計 ¥1,640')\n");
+        Environment.SetEnvironmentVariable("HOME", Path.Combine(host.DataFolder, "home"));
+        try
+        {
+            var ocr = await router.ExtractReceiptAsync(new MemoryStream(png.ToArray()), "まるや_ストア-0615.png", Context);
+            Assert.Equal(("まるやストア", 0.88m, 1640m), (ocr.VendorName, ocr.OcrConfidence, ocr.TotalAmount));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
     }
 
     [Fact]

@@ -83,7 +83,11 @@ public class LocalOcrPipeline
             var startInfo = new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "/usr/bin/python3",
-                Arguments = $"/Users/y.galralin/ralrefen_apple_intelligence/ios_ralrefen_ocr/.venv/bin/ralrefen-vision-ocr \"{tempImagePath}\"",
+                ArgumentList =
+                {
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "ralrefen_apple_intelligence", "ios_ralrefen_ocr", ".venv", "bin", "ralrefen-vision-ocr"),
+                    tempImagePath
+                },
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -92,6 +96,7 @@ public class LocalOcrPipeline
 
             using var process = new System.Diagnostics.Process { StartInfo = startInfo };
             process.Start();
+            process.BeginErrorReadLine();
             var output = process.StandardOutput.ReadToEnd();
             // The wait runs only after ReadToEnd has returned, so the 4000 ms limit does not cap
             // how long reading the output takes.

@@ -29,7 +29,7 @@ public static partial class JapaneseReceiptParser
     /// The amount is the first run of digits and commas after a total keyword, so a tax line
     /// printed between the keyword and the figure can be taken instead.
     /// </summary>
-    [GeneratedRegex(@"(?:合計|領収金額|税込合計|ご請求額|TOTAL)[^\d¥￥]*[¥￥]?\s*(?<amount>[\d,]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
+    [GeneratedRegex(@"(?:合計|領収金額|税込合計|ご請求額|(?<!SUB[ -]?)TOTAL)[^\d¥￥]*[¥￥]?\s*(?<amount>[\d,]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled)]
     private static partial Regex ExplicitTotalRegex();
 
     /// <summary>
@@ -58,8 +58,8 @@ public static partial class JapaneseReceiptParser
         var tNumber = ExtractTNumber(concatenated);
         var grandTotal = ExtractTotalAmount(concatenated);
 
-        // Any 8%, 軽減税率 or ※ marker anywhere in the text sets the reduced flag, so the single-rate
-        // branch below treats the whole total as 8%.
+        // Any 8%, 軽減税率 or ※ marker anywhere in the text sets the reduced flag; without a
+        // standard-rate marker the single-rate branch below treats the whole total as 8%.
         var containsReduced = concatenated.Contains("8%") || concatenated.Contains("軽減税率") || concatenated.Contains("※");
         var containsStandard = concatenated.Contains("10%") || concatenated.Contains("標準税率");
 
@@ -73,7 +73,7 @@ public static partial class JapaneseReceiptParser
 
         var extractedItems = new List<ExtractedLineItem>();
 
-        // A split by rate is tried only when both markers appear; if it fails, the reduced-only
+        // A split by rate is tried only when both markers appear; if it fails, the standard-rate
         // branch handles the receipt.
         if (containsReduced && containsStandard && TryDecomposeMixedRates(lines, grandTotal, roundingMode, out stdB, out stdT, out redB, out redT))
         {
@@ -86,7 +86,7 @@ public static partial class JapaneseReceiptParser
             extractedItems.Add(new ExtractedLineItem($"{primaryDescription} (標準10%)", subtotalStd, 0.10m, false));
             extractedItems.Add(new ExtractedLineItem($"{primaryDescription} (軽減8%)", subtotalRed, 0.08m, true));
         }
-        else if (containsReduced)
+        else if (containsReduced && !containsStandard)
         {
             var taxResult = TaxCalculator.CalculateInclusive(grandTotal, 0.08m, roundingMode, true);
             redB = taxResult.TaxExcludedAmount;
@@ -137,7 +137,9 @@ public static partial class JapaneseReceiptParser
         var digits = match.Groups[1].Value.Replace('O', '0')
             .Replace('o', '0')
             .Replace('I', '1')
-            .Replace('l', '1');
+            .Replace('i', '1')
+            .Replace('l', '1')
+            .Replace('L', '1');
         return "T" + digits;
     }
 
@@ -262,10 +264,10 @@ public static partial class JapaneseReceiptParser
                 // A later two-amount line for a rate that is already set is ignored.
                 if (isStdLine && stdGross <= 0m)
                 {
-                    // If the smaller amount is within 2 of the floor of 10% of the larger one, the
-                    // line reads as base plus tax (1000 / 100 gives gross 1100). Otherwise it
-                    // reads as gross and tax (1100 / 100 gives base 1000).
-                    if (Math.Abs(Math.Floor(maxVal * 0.10m) - minVal) <= 2m)
+                    // If the smaller amount is nearer the floor of 10% of the larger one than the
+                    // floor of the tax inside it, the line reads as base plus tax (1000 / 100 gives
+                    // gross 1100). Otherwise it reads as gross and tax (1100 / 100 gives base 1000).
+                    if (Math.Abs(Math.Floor(maxVal * 0.10m) - minVal) < Math.Abs(Math.Floor(maxVal * 0.10m / 1.10m) - minVal))
                     {
                         stdB = maxVal; stdT = minVal; stdGross = maxVal + minVal;
                     }
@@ -276,7 +278,7 @@ public static partial class JapaneseReceiptParser
                 }
                 else if (isRedLine && redGross <= 0m)
                 {
-                    if (Math.Abs(Math.Floor(maxVal * 0.08m) - minVal) <= 2m)
+                    if (Math.Abs(Math.Floor(maxVal * 0.08m) - minVal) < Math.Abs(Math.Floor(maxVal * 0.08m / 1.08m) - minVal))
                     {
                         redB = maxVal; redT = minVal; redGross = maxVal + minVal;
                     }
