@@ -65,6 +65,17 @@ public class CoreRulesAndExportTests
     }
 
     [Fact]
+    public void TaxRateOverrideChoosesTheClassOfItsOwnRate()
+    {
+        foreach (var (rate, taxClass) in new[] { ("8%軽", "課対仕入込軽減8%適格"), ("8%", "課対仕入込8%適格"), ("5%", "課対仕入込5%適格") })
+        {
+            var rule = Rule("CLIENT", "ドトール", "会議費");
+            rule.TaxRateOverride = rate;
+            Assert.Equal(taxClass, Match("ドトール", 1000, [rule]).TaxClass);
+        }
+    }
+
+    [Fact]
     public void BuiltInRulesApplyWhenNoRulesAreGivenAndDefaultsCloseTheChain()
     {
         foreach (var none in new[] { null, new List<AccountingRule>() })

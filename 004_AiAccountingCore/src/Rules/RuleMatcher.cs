@@ -179,7 +179,9 @@ public class RuleMatcher
             // override text not listed falls back to the standard 10% class.
             baseTaxClass = rule.TaxRateOverride switch
             {
-                "8%軽" or "8%" => $"課対仕入{taxMethodMid}軽減8%適格",
+                "8%軽" => $"課対仕入{taxMethodMid}軽減8%適格",
+                "8%" => $"課対仕入{taxMethodMid}8%適格",
+                "5%" => $"課対仕入{taxMethodMid}5%適格",
                 "非課税" => "非課税仕入",
                 "対象外" => "対象外",
                 _ => $"課対仕入{taxMethodMid}10%適格"
