@@ -42,7 +42,7 @@ public class DataLayerTests
         var service = scope.ServiceProvider.GetRequiredService<ReceiptProcessingService>();
         var client = Assert.Single(await service.GetClientsAsync());
         Assert.Equal("株式会社サンプル商事 (標準帳簿)", client.Name);
-        Assert.Equal($"{DateTime.Now.Year:D4}-04", client.AccountingPeriodStart);
+        Assert.Equal($"{DateTime.Now.AddMonths(-3).Year:D4}-04", client.AccountingPeriodStart);
 
         var accounts = await service.GetAccountsAsync(client.Id);
         Assert.Equal(StandardCoaCatalog.CreateDefaultAccounts(client.Id).Select(a => a.Code).Order(), accounts.Select(a => a.Code).Order());
@@ -90,6 +90,37 @@ public class DataLayerTests
         var created = await service.CreateClientAsync(new ClientCompany { Name = "新規顧問先" });
         Assert.Equal("YAYOI_DESKTOP", created.YayoiTargetEdition);
         Assert.Equal(2, (await CountsAsync(services)).Clients);
+
+        // An older database that has every probed column but not the later policy columns.
+        using (var older = await StartAsync())
+            await older.GetRequiredService<AccountingDbContext>().Database.ExecuteSqlRawAsync("""
+                ALTER TABLE "ClientCompanies" DROP COLUMN "UseCustomPolicy";
+                ALTER TABLE "ClientCompanies" DROP COLUMN "CustomMaxSummaryLength";
+                ALTER TABLE "ClientCompanies" DROP COLUMN "CustomDefaultFallbackCategory";
+                """);
+        using var again = await StartAsync();
+        using var scope2 = again.CreateScope();
+        var clients = await scope2.ServiceProvider.GetRequiredService<ReceiptProcessingService>().GetClientsAsync();
+        Assert.Equal((2, 64, "諸経費"), (clients.Count, clients[0].CustomMaxSummaryLength, clients[0].CustomDefaultFallbackCategory));
+    }
+
+    [Fact]
+    public async Task AClientRuleReplacesTheGlobalRuleWithTheSameKey()
+    {
+        TestEnvironment.UseFreshDataFolder();
+        using var services = await StartAsync();
+        using var scope = services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<ReceiptProcessingService>();
+        var sample = Assert.Single(await service.GetClientsAsync());
+        var other = await service.CreateClientAsync(new ClientCompany { Name = "新規顧問先" });
+        foreach (var client in new[] { sample, other })
+            await service.AddRuleAsync(new AccountingRule { ClientId = client.Id, RuleKey = "R05", ScopeType = "CLIENT", Name = "事務所家賃", KeywordPattern = "家賃", DebitAccount = "地代家賃", CreditAccount = "未払金" });
+
+        foreach (var client in new[] { sample, other })
+        {
+            var r05 = Assert.Single(await service.GetRulesAsync(client.Id), r => r.RuleKey == "R05");
+            Assert.Equal(("CLIENT", client.Id), (r05.ScopeType, r05.ClientId));
+        }
     }
 
     [Fact]
@@ -198,6 +229,21 @@ public class DataLayerTests
             var lookup = await scope.ServiceProvider.GetRequiredService<ReceiptProcessingService>().VerifyNtaInvoiceAsync("T9011001029597", new DateTime(2024, 1, 5));
             Assert.True(lookup.IsRegisteredActive);
             Assert.Contains("当日キャッシュ", lookup.StatusMessage);
+        }
+
+        // A cache save that fails (here on a pending receipt whose client is gone) leaves no row
+        // for the unit of work's next save, even when another window has cached the number since.
+        using (var scope = services.CreateScope())
+        using (var other = services.CreateScope())
+        {
+            var uow = scope.ServiceProvider.GetRequiredService<IUnitOfWork>();
+            var orphan = new Receipt { ClientId = Guid.NewGuid(), VendorName = "削除済み顧問先", TransactionDate = DateTime.Today };
+            await uow.Receipts.AddAsync(orphan);
+            await uow.UpsertTodayNtaCacheAsync(new NtaInvoiceCacheEntry { CanonicalNumber = "T6999900000011", CachedDate = today, FoundInRegistry = true, RegisteredName = "失敗" });
+            await other.ServiceProvider.GetRequiredService<IUnitOfWork>().UpsertTodayNtaCacheAsync(new NtaInvoiceCacheEntry { CanonicalNumber = "T6999900000011", CachedDate = today, FoundInRegistry = true, RegisteredName = "株式会社スタブ" });
+            await uow.Receipts.DeleteAsync(orphan.Id);
+            await uow.SaveChangesAsync();
+            Assert.Equal("株式会社スタブ", (await uow.GetTodayNtaCacheAsync("T6999900000011", today))!.RegisteredName);
         }
     }
 }

@@ -52,7 +52,7 @@ public class AccountingDbContext : DbContext
             // throws, and every ALTER in the migration list is then attempted. The results are
             // discarded.
             var _ = await ClientCompanies
-                .Select(c => new { c.YayoiTargetEdition, c.Status })
+                .Select(c => new { c.YayoiTargetEdition, c.Status, c.UseCustomPolicy, c.CustomPointHandlingMode, c.CustomDescriptionTemplate, c.CustomMaxSummaryLength, c.CustomDefaultFallbackCategory })
                 .FirstOrDefaultAsync(cancellationToken);
             var __ = await ChartOfAccounts
                 .Select(a => new { a.AccountType, a.IsActive })
@@ -94,9 +94,9 @@ public class AccountingDbContext : DbContext
         // instead.
         if (!await ClientCompanies.AnyAsync(cancellationToken))
         {
-            // The local clock year plus month 04 gives the period start, e.g. 2025 becomes
-            // "2025-04", which matches FiscalYearStartMonth = 4.
-            var fiscalYear = DateTime.Now.Year;
+            // The fiscal year running on the local clock plus month 04 gives the period start, e.g.
+            // 2025-06 and 2026-02 both become "2025-04", which matches FiscalYearStartMonth = 4.
+            var fiscalYear = DateTime.Now.AddMonths(-3).Year;
             var company = new ClientCompany
             {
                 Name = "株式会社サンプル商事 (標準帳簿)",

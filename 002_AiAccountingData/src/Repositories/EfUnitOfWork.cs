@@ -52,10 +52,10 @@ public class EfUnitOfWork : IUnitOfWork
         var deduplicated = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var result = new List<AccountingRule>(raw.Count);
 
-        // Client-owned rules sort first, so when a client rule and a GLOBAL rule share a RuleKey,
-        // the client rule claims the key and the GLOBAL one is dropped. Within each group, higher
-        // Priority wins the key.
-        foreach (var rule in raw.OrderByDescending(x => x.ClientId == clientId).ThenByDescending(x => x.Priority).ThenBy(x => x.RuleKey))
+        // Client-owned rules sort first, CLIENT rules ahead of the rest, so when a client rule and
+        // a GLOBAL rule share a RuleKey, the client rule claims the key and the GLOBAL one is
+        // dropped. Within each group, higher Priority wins the key.
+        foreach (var rule in raw.OrderByDescending(x => x.ClientId == clientId).ThenByDescending(x => string.Equals(x.ScopeType, "CLIENT", StringComparison.OrdinalIgnoreCase)).ThenByDescending(x => x.Priority).ThenBy(x => x.RuleKey))
         {
             // Only GLOBAL rules are deduplicated. Client and INDUSTRY rules are always kept, and
             // so are GLOBAL rules with a blank key. A later GLOBAL rule whose key was already
@@ -64,6 +64,8 @@ public class EfUnitOfWork : IUnitOfWork
                 string.IsNullOrWhiteSpace(rule.RuleKey) ||
                 deduplicated.Add(rule.RuleKey))
             {
+                // A CLIENT rule also records its key, so a GLOBAL rule with the same key is skipped.
+                if (string.Equals(rule.ScopeType, "CLIENT", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(rule.RuleKey)) deduplicated.Add(rule.RuleKey);
                 result.Add(rule);
             }
         }
@@ -143,7 +145,8 @@ public class EfUnitOfWork : IUnitOfWork
         }
         catch
         {
-            // cache is optional
+            // cache is optional; the row that failed is not left tracked for the next save
+            foreach (var row in _db.ChangeTracker.Entries<NtaInvoiceCacheEntry>().ToList()) row.State = EntityState.Detached;
         }
     }
 

@@ -31,8 +31,6 @@ public class LocalFileStorage : IFileStorageService
         _fallbackLegacyKeys = new[]
         {
             SHA256.HashData(Encoding.UTF8.GetBytes(DesktopAppSystemSettings.GetOrCreateLocalMasterKey())),
-            SHA256.HashData(Encoding.UTF8.GetBytes("LEGACY_DATABASE_MASTER_KEY_PLACEHOLDER")),
-            SHA256.HashData(Encoding.UTF8.GetBytes("LEGACY_ATTACHMENT_KEY_PLACEHOLDER")),
         };
         _dbContext = dbContext;
     }
