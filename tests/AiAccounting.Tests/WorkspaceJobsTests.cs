@@ -4,6 +4,7 @@ using AiAccounting.App.ViewModels;
 using AiAccounting.App.Views;
 using AiAccounting.Core.Domain;
 using AiAccounting.Core.Services;
+using AiAccounting.Data.Database;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -216,6 +217,22 @@ public class WorkspaceJobsTests
         ws.ClearAnnotationsCommand.Execute(null);
         Assert.Empty(ReceiptAnnotationStore.LoadForReceipt(receiptId));
         window.Close();
+
+        // Reopening the client shows the newest receipt with its own entry; a receipt without an
+        // entry (as an older database may hold) leaves no entry selected for the header edits.
+        var client = host.Main.SelectedClient!;
+        await ws.LoadClientWorkspaceAsync(client);
+        Assert.Equal(ws.SelectedReceipt!.Id, ws.SelectedEntry!.ReceiptId);
+        var bare = new Receipt { ClientId = client.Id, OriginalFileName = "scan.txt", VendorName = "文具店", TransactionDate = new DateTime(2025, 5, 1), TotalAmount = 550m };
+        using (var scope = host.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<AccountingDbContext>();
+            db.Receipts.Add(bare);
+            await db.SaveChangesAsync();
+        }
+        await ws.LoadClientWorkspaceAsync(client);
+        ws.SelectedReceipt = ws.Receipts.Single(r => r.Id == bare.Id);
+        Assert.Null(ws.SelectedEntry);
     }
 
     [AvaloniaFact]
@@ -240,9 +257,11 @@ public class WorkspaceJobsTests
         Assert.False(ws.IsEditingVendorName);
         window.Close();
         ws.EditingTransactionDateText = "2025-05-20";
-        ws.EditingSummary = "事務用品 購入";
+        ws.ActiveLines[0].Description = ""; // cleared in the grid
+        foreach (var typed in new[] { "事", "事務", "事務用品", "事務用品 購入" }) ws.EditingSummary = typed; // key by key
         ws.ApplyRevisionReasonPresetCommand.Execute("金額の訂正");
         Assert.Equal(("ABC商事 本店", new DateTime(2025, 5, 20), "金額の訂正"), (receipt.VendorName, ws.SelectedEntry!.Date, receipt.RevisionReason));
+        Assert.Equal("事務用品 購入", ws.ActiveLines[0].Description);
         ws.ToggleQualifiedInvoiceCommand.Execute(false);
         Assert.False(ws.SelectedEntry.IsQualifiedInvoice);
         Assert.EndsWith("区分80%", ws.ActiveLines.First(l => l.Side == "DEBIT").TaxClass);
@@ -271,12 +290,14 @@ public class WorkspaceJobsTests
         Assert.StartsWith("✓", ws.BalanceStatusBadge);
 
         // J12: draft save persists entry, header and status, batch and audit
+        ws.EditingRevisionReason = "金額の訂正 (\"税込\"表記)";
         await ws.SaveDraftEntryCommand.ExecuteAsync(null);
         var entry = (await Fresh(host).GetJournalEntriesAsync(clientId)).Single(e => e.ReceiptId == receipt.Id);
         Assert.Equal(ws.ActiveLines.Count, entry.Lines.Count);
         var dbReceipt = (await Fresh(host).GetReceiptsAsync(clientId)).Single(r => r.Id == receipt.Id);
         Assert.Equal((ReceiptStatus.AiProcessed, "ABC商事 本店"), (dbReceipt.Status, dbReceipt.VendorName));
-        Assert.Contains(AuditLogStore.LoadAll(), a => a.Action == "RECEIPT_REVIEWED" && a.EntityId == receipt.Id.ToString());
+        var draftAudit = AuditLogStore.LoadAll().First(a => a.Action == "RECEIPT_REVIEWED" && a.EntityId == receipt.Id.ToString());
+        Assert.Equal("金額の訂正 (\"税込\"表記)", System.Text.Json.JsonDocument.Parse(draftAudit.DiffSummary).RootElement.GetProperty("revisionReason").GetString());
 
         // J13: confirming moves on to the next unconfirmed receipt and updates the batch
         await ws.ConfirmAndNextReceiptCommand.ExecuteAsync(null);
@@ -319,6 +340,10 @@ public class WorkspaceJobsTests
         var (current, next) = (ws.Receipts[0], ws.Receipts[1]);
         var total = current.TotalAmount + next.TotalAmount;
         ws.SelectedReceipt = current;
+        next.Status = ReceiptStatus.ExportedLocked; // an exported next receipt is not merged away
+        await ws.MergeWithNextReceiptCommand.ExecuteAsync(null);
+        Assert.Equal((3, total - next.TotalAmount), (ws.Receipts.Count, current.TotalAmount));
+        next.Status = ReceiptStatus.NeedsReview;
         await ws.MergeWithNextReceiptCommand.ExecuteAsync(null);
         Assert.Equal(2, ws.Receipts.Count);
         var receipts = await Fresh(host).GetReceiptsAsync(clientId);
@@ -347,6 +372,8 @@ public class WorkspaceJobsTests
         Assert.Equal(3, receipts.Count);
         Assert.DoesNotContain(receipts, r => r.Id == old.Id);
         Assert.Contains(fresh.Id, Assert.Single(UploadBatchStore.LoadAll()).ReceiptIds);
+        Assert.DoesNotContain(ws.JournalEntries, e => e.ReceiptId == old.Id);
+        Assert.Equal(3, ws.JournalEntries.Count);
 
         // J16: every shown receipt is read again from its stored attachment
         foreach (var r in ws.Receipts) r.VendorName = "誤り";

@@ -634,7 +634,7 @@ if (!string.IsNullOrWhiteSpace(ReceiptStatusFilter) && ReceiptStatusFilter != "A
                 action: "RECEIPT_REVIEWED",
                 entityType: "receipt",
                 entityId: SelectedReceipt.Id.ToString(),
-                diffSummary: $"{{\"status\":\"SUGGESTED\",\"vendor\":\"{SelectedReceipt.VendorName}\",\"amount\":{SelectedReceipt.TotalAmount},\"revisionReason\":\"{SelectedReceipt.RevisionReason}\"}}",
+                diffSummary: $"{{\"status\":\"SUGGESTED\",\"vendor\":\"{Core.Domain.AuditLogStore.JsonText(SelectedReceipt.VendorName)}\",\"amount\":{SelectedReceipt.TotalAmount},\"revisionReason\":\"{Core.Domain.AuditLogStore.JsonText(SelectedReceipt.RevisionReason)}\"}}",
                 clientId: _activeClient?.Id);
 
             StatusMessage = $"✎ 証憑 [{SelectedReceipt.OriginalFileName}] を草稿保存（🤖 AI確認済）しました。";

@@ -26,8 +26,8 @@ public partial class WorkspaceViewModel : ViewModelBase
         await _processingService.SaveReceiptAsync(SelectedReceipt);
         SyncAllBatchesWithReceipts();
         PersistClientBatches(); UpdateReceiptNavigationState();
-        // The vendor and reason are put into the JSON text as they are, without escaping.
-        AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", SelectedReceipt.Id.ToString(), $"{{\"status\":\"EXCLUDED\",\"vendor\":\"{SelectedReceipt.VendorName}\",\"reason\":\"{SelectedReceipt.RevisionReason}\"}}", _activeClient?.Id);
+        // The vendor and reason are escaped for the JSON text.
+        AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", SelectedReceipt.Id.ToString(), $"{{\"status\":\"EXCLUDED\",\"vendor\":\"{AuditLogStore.JsonText(SelectedReceipt.VendorName)}\",\"reason\":\"{AuditLogStore.JsonText(SelectedReceipt.RevisionReason)}\"}}", _activeClient?.Id);
         StatusMessage = $"🚫 証憑 [{SelectedReceipt.OriginalFileName}] を「対象外 (EXCLUDED)」に設定しました。";
     }
 
@@ -44,7 +44,7 @@ public partial class WorkspaceViewModel : ViewModelBase
         await _processingService.SaveReceiptAsync(SelectedReceipt);
         SyncAllBatchesWithReceipts();
         PersistClientBatches(); UpdateReceiptNavigationState();
-        AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", SelectedReceipt.Id.ToString(), $"{{\"status\":\"OCR_FAILED\",\"vendor\":\"{SelectedReceipt.VendorName}\"}}", _activeClient?.Id);
+        AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", SelectedReceipt.Id.ToString(), $"{{\"status\":\"OCR_FAILED\",\"vendor\":\"{AuditLogStore.JsonText(SelectedReceipt.VendorName)}\"}}", _activeClient?.Id);
         StatusMessage = $"✗ 証憑 [{SelectedReceipt.OriginalFileName}] を「読取失敗 (OCR_FAILED)」に設定しました。";
     }
 
@@ -59,7 +59,7 @@ public partial class WorkspaceViewModel : ViewModelBase
         await _processingService.SaveReceiptAsync(SelectedReceipt);
         SyncAllBatchesWithReceipts();
         PersistClientBatches(); UpdateReceiptNavigationState();
-        AuditLogStore.Append("RECEIPT_UNLOCKED", "receipt", SelectedReceipt.Id.ToString(), $"{{\"previousStatus\":\"EXPORTED\",\"newStatus\":\"NEEDS_REVIEW\",\"vendor\":\"{SelectedReceipt.VendorName}\"}}", _activeClient?.Id);
+        AuditLogStore.Append("RECEIPT_UNLOCKED", "receipt", SelectedReceipt.Id.ToString(), $"{{\"previousStatus\":\"EXPORTED\",\"newStatus\":\"NEEDS_REVIEW\",\"vendor\":\"{AuditLogStore.JsonText(SelectedReceipt.VendorName)}\"}}", _activeClient?.Id);
         StatusMessage = $"🔓 管理者ロック解除: 証憑 [{SelectedReceipt.OriginalFileName}] の出力済ロックを解除し、再編集可能にしました。";
     }
 
@@ -85,6 +85,7 @@ public partial class WorkspaceViewModel : ViewModelBase
         // the new one is saved, so a failure here leaves the original in place.
         var bundle = await _processingService.ProcessAndSaveReceiptAsync(_activeClient, ms, target.OriginalFileName);
         bundle.Receipt.PdfHandlingMode = PdfHandlingMode;
+        await _processingService.SaveReceiptAsync(bundle.Receipt);
 
         // From here on the old receipt is gone from storage, and every in-memory reference to it
         // below is switched to the new receipt.
@@ -95,8 +96,10 @@ public partial class WorkspaceViewModel : ViewModelBase
         int allIdx = _allClientReceipts.IndexOf(target);
         if (allIdx >= 0) _allClientReceipts[allIdx] = bundle.Receipt;
 
-        // The old journal entry is not removed from these lists; the new entry is added at the
-        // top.
+        // The old journal entry, deleted with the old receipt, is removed from these lists; the new
+        // entry is added at the top.
+        foreach (var oldEntry in JournalEntries.Where(e => e.ReceiptId == target.Id).ToList()) JournalEntries.Remove(oldEntry);
+        _allClientEntries.RemoveAll(e => e.ReceiptId == target.Id);
         JournalEntries.Insert(0, bundle.JournalEntry);
         _allClientEntries.Insert(0, bundle.JournalEntry);
 
@@ -130,6 +133,11 @@ public partial class WorkspaceViewModel : ViewModelBase
 
         var current = SelectedReceipt;
         var next = Receipts[idx + 1];
+        if (IsCurrentReceiptExportedLocked || next.Status == ReceiptStatus.ExportedLocked)
+        {
+            StatusMessage = "🔒 出力済ロック中の証憑です。";
+            return;
+        }
 
         // 合計金額・内訳税額の合算
         current.TotalAmount += next.TotalAmount;
@@ -178,16 +186,16 @@ public partial class WorkspaceViewModel : ViewModelBase
 
         foreach (var b in Batches)
         {
-            b.ReceiptIds.Remove(next.Id);
-            // Total files never drops below 1, even when a batch loses its last receipt.
-            b.TotalFiles = Math.Max(1, b.ReceiptIds.Count);
+            // Only the batch that held the next receipt loses one file. Total files never drops
+            // below 1, even when a batch loses its last receipt.
+            if (b.ReceiptIds.Remove(next.Id)) b.TotalFiles = Math.Max(1, b.TotalFiles - 1);
             SyncBatchCountsWithReceipts(b, _allClientReceipts);
         }
         PersistClientBatches();
 
         SyncEditorFieldsFromReceiptAndEntry(current, SelectedEntry);
         UpdateReceiptNavigationState();
-        AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", current.Id.ToString(), $"{{\"action\":\"MERGE_NEXT\",\"mergedFile\":\"{next.OriginalFileName}\",\"newTotal\":{current.TotalAmount}}}", _activeClient.Id);
+        AuditLogStore.Append("RECEIPT_REVIEWED", "receipt", current.Id.ToString(), $"{{\"action\":\"MERGE_NEXT\",\"mergedFile\":\"{AuditLogStore.JsonText(next.OriginalFileName)}\",\"newTotal\":{current.TotalAmount}}}", _activeClient.Id);
         StatusMessage = $"🔗 証憑 [{current.OriginalFileName}] と次票を同一取引として結合しました（新合計: ¥{current.TotalAmount:N0}）。";
     }
 
@@ -274,6 +282,8 @@ public partial class WorkspaceViewModel : ViewModelBase
         if (SelectedEntry != null && Core.Accounting.TaxCalculator.IsNonQualifiedTransitionTaxClass(newTaxClass))
         {
             SelectedEntry.IsQualifiedInvoice = false;
+            EditingIsQualifiedInvoice = false;
+            if (SelectedReceipt != null) SelectedReceipt.IsQualifiedInvoice = false;
             StatusMessage = $"明细行选择了过渡期税区分 [{newTaxClass}]，头部已自动联动为【非適格】";
         }
     }
@@ -558,9 +568,13 @@ public partial class WorkspaceViewModel : ViewModelBase
         finally
         {
             // The running flags are cleared even if an exception escapes the loop, so the UI never
-            // stays stuck in the processing state.
-            IsBatchRunning = false;
-            IsProcessingReceipt = false;
+            // stays stuck in the processing state; a run that a later import cancelled leaves them
+            // to that later run.
+            if (_batchCts?.Token == ct)
+            {
+                IsBatchRunning = false;
+                IsProcessingReceipt = false;
+            }
             UpdateReceiptNavigationState();
         }
     }

@@ -245,7 +245,7 @@ public partial class WorkspaceViewModel : ViewModelBase
                 "RECEIPT_REVIEWED",
                 "receipt",
                 confirmedReceipt.Id.ToString(),
-                $"{{\"status\":\"CONFIRMED\",\"vendor\":\"{confirmedReceipt.VendorName}\",\"debit\":{result.TotalDebit},\"credit\":{result.TotalCredit},\"revisionReason\":\"{confirmedReceipt.RevisionReason}\"}}",
+                $"{{\"status\":\"CONFIRMED\",\"vendor\":\"{AuditLogStore.JsonText(confirmedReceipt.VendorName)}\",\"debit\":{result.TotalDebit},\"credit\":{result.TotalCredit},\"revisionReason\":\"{AuditLogStore.JsonText(confirmedReceipt.RevisionReason)}\"}}",
                 _activeClient?.Id,
                 null);
 

@@ -66,12 +66,12 @@ namespace AiAccounting.App.ViewModels
             // SelectedEntry is assigned only when it changes. Assigning it runs
             // OnSelectedEntryChanged, which already syncs the editor fields from SelectedReceipt;
             // the sync below covers the case where the entry stays the same.
-            if (entry is not null && SelectedEntry?.Id != entry.Id)
+            if (SelectedEntry?.Id != entry?.Id)
             {
                 SelectedEntry = entry;
             }
-            // If no entry matches, the previously selected entry is still passed here and stays
-            // selected.
+            // If no entry matches, no entry stays selected, so edits cannot reach another
+            // receipt's entry.
             SyncEditorFieldsFromReceiptAndEntry(value, SelectedEntry);
             UpdateReceiptNavigationState();
         }
@@ -225,7 +225,7 @@ namespace AiAccounting.App.ViewModels
             }
         }
 
-        /// <summary>Responds to editing <see cref="EditingSummary"/> by live-updating the caption badge, then (unless syncing) truncating to the effective summary length and writing it onto the receipt, entry, and every empty journal line description.</summary>
+        /// <summary>Responds to editing <see cref="EditingSummary"/> by live-updating the caption badge, then (unless syncing) truncating to the effective summary length and writing it onto the receipt, entry, and every journal line description that is empty or still holds the previous summary.</summary>
         partial void OnEditingSummaryChanged(string value)
         {
             UpdateSummaryHalfWidthBadge(value);
@@ -247,13 +247,14 @@ namespace AiAccounting.App.ViewModels
 
             if (SelectedEntry is not null)
             {
+                var previousSummary = SelectedEntry.Summary;
                 SelectedEntry.Summary = normalized;
-                // Only empty line descriptions take the summary; lines that already have their own
-                // text keep it. Once a line has been filled from an earlier summary it is no
-                // longer empty, so later edits do not reach it.
+                // Only empty line descriptions, and lines still holding the previous summary, take
+                // the summary; lines that have their own text keep it. A line filled from an
+                // earlier keystroke therefore follows the later ones.
                 foreach (var line in ActiveLines)
                 {
-                    if (string.IsNullOrWhiteSpace(line.Description))
+                    if (string.IsNullOrWhiteSpace(line.Description) || line.Description == previousSummary)
                     {
                         line.Description = normalized;
                     }

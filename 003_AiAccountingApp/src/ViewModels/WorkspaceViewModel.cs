@@ -366,7 +366,7 @@ public partial class WorkspaceViewModel : ViewModelBase
         SelectedReceipt = null;
         // Null when the client has no receipts; later steps receive that null too.
         SelectedReceipt = Receipts.FirstOrDefault();
-        SelectedEntry = JournalEntries.FirstOrDefault();
+        SelectedEntry = JournalEntries.FirstOrDefault(e => e.ReceiptId == SelectedReceipt?.Id);
         // Awaited before the navigation state update so the preview and the previous/next flags
         // reflect the same selected receipt.
         await EnsureReceiptPreviewLoadedAsync(SelectedReceipt);
