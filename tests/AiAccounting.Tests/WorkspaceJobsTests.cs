@@ -381,6 +381,14 @@ public class WorkspaceJobsTests
         receipts = await Fresh(host).GetReceiptsAsync(clientId);
         Assert.Equal(new[] { "ABC商事", "セブンイレブン 新宿店", "タクシー東京" }, receipts.Select(r => r.VendorName).Order());
         Assert.Equal(3, (await Fresh(host).GetJournalEntriesAsync(clientId)).Count);
+
+        // Receipts of a locked month are left as they stand.
+        var taxi = ws.Receipts.Single(r => r.VendorName == "タクシー東京");
+        taxi.TotalAmount = 2000m;
+        await Fresh(host).SaveReceiptAsync(taxi);
+        host.Main.SelectedClient!.LockPeriod("2025-05");
+        await ws.BatchRetryFilteredReceiptsCommand.ExecuteAsync(null);
+        Assert.Equal(2000m, (await Fresh(host).GetReceiptsAsync(clientId)).Single(r => r.Id == taxi.Id).TotalAmount);
     }
 
     [AvaloniaFact]

@@ -209,8 +209,9 @@ public partial class WorkspaceViewModel : ViewModelBase
         var targetReceipts = Receipts.ToList();
         foreach (var r in targetReceipts)
         {
-            // Exported receipts are skipped so a bulk re-read cannot change output that is locked.
-            if (r.Status == ReceiptStatus.Exported) continue;
+            // Exported receipts and receipts of a locked period are skipped so a bulk re-read
+            // cannot change output that is locked.
+            if (r.Status == ReceiptStatus.Exported || _activeClient.IsPeriodLocked(r.TransactionDate)) continue;
             r.PdfHandlingMode = PdfHandlingMode;
             await _processingService.ReprocessExistingReceiptAsync(_activeClient, r);
             reprocessedCount++;
