@@ -97,11 +97,14 @@ public class DataLayerTests
                 ALTER TABLE "ClientCompanies" DROP COLUMN "UseCustomPolicy";
                 ALTER TABLE "ClientCompanies" DROP COLUMN "CustomMaxSummaryLength";
                 ALTER TABLE "ClientCompanies" DROP COLUMN "CustomDefaultFallbackCategory";
+                UPDATE "AccountingRules" SET "TaxRateOverride" = '8%軽', "TaxClass" = '課対仕入込軽減8%適格' WHERE "RuleKey" = 'R02';
                 """);
         using var again = await StartAsync();
         using var scope2 = again.CreateScope();
         var clients = await scope2.ServiceProvider.GetRequiredService<ReceiptProcessingService>().GetClientsAsync();
         Assert.Equal((2, 64, "諸経費"), (clients.Count, clients[0].CustomMaxSummaryLength, clients[0].CustomDefaultFallbackCategory));
+        // The utility preset saved with the reduced rate is brought to the standard rate.
+        Assert.All(scope2.ServiceProvider.GetRequiredService<AccountingDbContext>().AccountingRules.Where(r => r.RuleKey == "R02"), r => Assert.Equal("10%", r.TaxRateOverride));
     }
 
     [Fact]

@@ -175,10 +175,12 @@ public class AccountingDbContext : DbContext
                 }
 
                 // A rule counts as a legacy preset if its keyword pattern still uses '|'
-                // alternation, or if R13, R14, R15 or R18 still carries a 10% tax override. Rules
-                // matching neither are left as they are, so user edits survive.
+                // alternation, if R13, R14, R15 or R18 still carries a 10% tax override, or if R02
+                // still carries the reduced 8% one. Other rules are left as they are, so user edits
+                // survive.
                 var isLegacyPreset = rule.KeywordPattern.Contains('|') ||
-                    ((rule.RuleKey == "R13" || rule.RuleKey == "R14" || rule.RuleKey == "R15" || rule.RuleKey == "R18") && rule.TaxRateOverride == "10%");
+                    ((rule.RuleKey == "R13" || rule.RuleKey == "R14" || rule.RuleKey == "R15" || rule.RuleKey == "R18") && rule.TaxRateOverride == "10%") ||
+                    (rule.RuleKey == "R02" && rule.TaxRateOverride == "8%軽");
 
                 if (isLegacyPreset)
                 {
