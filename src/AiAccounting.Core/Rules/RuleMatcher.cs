@@ -48,7 +48,7 @@ public class RuleMatcher
         // which only affect patterns relying on spacing.
         string combinedText = $"{vendorName} {itemNames} {summary} {category}".Trim();
         // With no item names, the ITEM field is just the summary.
-        string targetText = !string.IsNullOrWhiteSpace(itemNames) ? (itemNames + " " + summary).Trim() : summary;
+        string itemText = !string.IsNullOrWhiteSpace(itemNames) ? (itemNames + " " + summary).Trim() : summary;
 
         AccountingRule? matchedKeywordRule = null;
         foreach (var rule in rules.Where(r => !string.Equals(r.MatchField, "CATEGORY", StringComparison.OrdinalIgnoreCase)))
@@ -56,17 +56,17 @@ public class RuleMatcher
             if (rule.MinAmount.HasValue && totalAmount < rule.MinAmount.Value) continue;
             if (rule.MaxAmount.HasValue && totalAmount > rule.MaxAmount.Value) continue;
 
-            string vPattern = rule.KeywordPattern?.Trim() ?? string.Empty;
-            string kPattern = rule.VendorPattern?.Trim() ?? string.Empty;
+            string keywordPattern = rule.KeywordPattern?.Trim() ?? string.Empty;
+            string vendorPattern = rule.VendorPattern?.Trim() ?? string.Empty;
 
             // A rule with neither pattern never matches here; such amount-only rules are reached
             // only through the debit-group lookup below.
-            if (string.IsNullOrWhiteSpace(vPattern) && string.IsNullOrWhiteSpace(kPattern)) continue;
+            if (string.IsNullOrWhiteSpace(keywordPattern) && string.IsNullOrWhiteSpace(vendorPattern)) continue;
 
             bool isMatched = false;
             // A wildcard in the keyword pattern matches every input, so MatchField is ignored for
             // it.
-            if (IsWildcardRule(vPattern))
+            if (IsWildcardRule(keywordPattern))
             {
                 isMatched = true;
             }
@@ -76,14 +76,14 @@ public class RuleMatcher
                 {
                     "VENDOR" => vendorName,
                     "SUMMARY" => summary,
-                    "ITEM" => targetText,
+                    "ITEM" => itemText,
                     _ => combinedText,
                 };
-                bool matchV = !string.IsNullOrWhiteSpace(vPattern) && IsPatternMatch(inputText, vPattern);
+                bool keywordMatched = !string.IsNullOrWhiteSpace(keywordPattern) && IsPatternMatch(inputText, keywordPattern);
                 // The vendor pattern is always tested against the vendor name alone, whatever
                 // MatchField says.
-                bool matchK = !string.IsNullOrWhiteSpace(kPattern) && IsPatternMatch(vendorName, kPattern);
-                if (matchV || matchK) isMatched = true;
+                bool vendorMatched = !string.IsNullOrWhiteSpace(vendorPattern) && IsPatternMatch(vendorName, vendorPattern);
+                if (keywordMatched || vendorMatched) isMatched = true;
             }
 
             if (isMatched)
@@ -256,7 +256,7 @@ public class RuleMatcher
         if (string.IsNullOrWhiteSpace(template)) return (vendor + " " + keyword).Trim();
         // Placeholders are replaced ignoring case; {store_name} is always removed, and {category}
         // takes the keyword when the category is blank.
-        string base_ = template
+        string summaryText = template
             .Replace("{Vendor}", vendor, StringComparison.OrdinalIgnoreCase)
             .Replace("{store_name}", string.Empty, StringComparison.OrdinalIgnoreCase)
             .Replace("{Keyword}", keyword, StringComparison.OrdinalIgnoreCase)
@@ -265,6 +265,6 @@ public class RuleMatcher
             .Replace("{items}", keyword, StringComparison.OrdinalIgnoreCase)
             .Replace("{category}", string.IsNullOrWhiteSpace(category) ? keyword : category, StringComparison.OrdinalIgnoreCase);
         // Collapses runs of whitespace left by empty substitutions into one space.
-        return Regex.Replace(base_, @"\s+", " ").Trim();
+        return Regex.Replace(summaryText, @"\s+", " ").Trim();
     }
 }
