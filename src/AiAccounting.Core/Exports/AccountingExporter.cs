@@ -65,7 +65,7 @@ public static class AccountingExporter
 
         // Entries are ordered by receipt file name before date, so the export follows the order of
         // the source files. Voucher numbers are given out in this order.
-        var orderedEntries = OrderEntriesLikeWeb(entries, receiptMap);
+        var orderedEntries = OrderEntriesByFileName(entries, receiptMap);
 
         foreach (var entry in orderedEntries)
         {
@@ -201,7 +201,7 @@ public static class AccountingExporter
                     bool isDebit = line.Side.Equals("DEBIT", StringComparison.OrdinalIgnoreCase);
                     // Only the first row of the voucher carries the transaction date. This value
                     // goes into the date column, not the voucher number column.
-                    string vNo = (i == 0) ? transactionDateStr : string.Empty;
+                    string rowDate = (i == 0) ? transactionDateStr : string.Empty;
                     string rowSummary = FirstNonEmpty(line.Description, entry.Summary);
                     string taxClass = NormalizeTaxClassCode(line.TaxClass, taxInputMethod, isQualifiedInvoiceEntry, entry.Date, isDebit);
                     long amt = (long)Math.Round(line.Amount, MidpointRounding.AwayFromZero);
@@ -209,7 +209,7 @@ public static class AccountingExporter
                     string counterpartyName = ResolveCounterpartyName(line.AccountName, linkedReceipt?.VendorName, isYayoiNext);
 
                     AppendYayoiRow(
-                        sb, isYayoiNext, flags[i], voucherNo, vNo,
+                        sb, isYayoiNext, flags[i], voucherNo, rowDate,
                         debitAccountName: isDebit ? line.AccountName : string.Empty,
                         debitSubAccount: isDebit ? FirstNonEmpty(line.SubAccountName, defaultDebitSubAccount) : string.Empty,
                         debitDepartment: isDebit ? FirstNonEmpty(line.DepartmentName, defaultDebitDepartment) : string.Empty,
@@ -293,10 +293,10 @@ public static class AccountingExporter
         }
 
         // 弥生会計 25列 デスクトップ形式
-        bool isOda = (identifierFlag == "2111" || identifierFlag == "2000");
+        bool isSingleRow = (identifierFlag == "2111" || identifierFlag == "2000");
         // For a single-row flag (2111 or 2000), type 3 or an empty type becomes 0. For multi-row
         // flags an empty type becomes 3.
-        string fType = isOda ? (!string.IsNullOrEmpty(type) && type != "3" ? type : "0") : (string.IsNullOrEmpty(type) ? "3" : type);
+        string rowType = isSingleRow ? (!string.IsNullOrEmpty(type) && type != "3" ? type : "0") : (string.IsNullOrEmpty(type) ? "3" : type);
 
         string[] cols24 = new string[25];
         cols24[0] = identifierFlag;
@@ -321,7 +321,7 @@ public static class AccountingExporter
         cols24[16] = TruncateHalfWidth(summary, maxSummaryUnits);
         cols24[17] = string.Empty; // 番号
         cols24[18] = string.Empty; // 期日
-        cols24[19] = fType; // タイプ
+        cols24[19] = rowType; // タイプ
         cols24[20] = generatedBy;
         cols24[21] = string.Empty; // 仕訳メモ
         cols24[22] = "0"; // 付箋1
@@ -336,7 +336,7 @@ public static class AccountingExporter
     /// natural file name, then by date. Entries without a receipt have an empty name, so they sort
     /// first.
     /// </summary>
-    private static IReadOnlyList<JournalEntry> OrderEntriesLikeWeb(IEnumerable<JournalEntry> entries, IReadOnlyDictionary<Guid, Receipt>? receiptMap)
+    private static IReadOnlyList<JournalEntry> OrderEntriesByFileName(IEnumerable<JournalEntry> entries, IReadOnlyDictionary<Guid, Receipt>? receiptMap)
     {
         var list = entries.ToList();
         if (receiptMap == null || receiptMap.Count == 0)
