@@ -382,11 +382,11 @@ public class ReceiptProcessingService
                     base8 = extraction.TotalAmount - base10;
             }
 
-            decimal g10, t10, g8, t8;
+            decimal net10, tax10, net8, tax8;
 
             if (isTaxExemptBusiness)
             {
-                g10 = base10; t10 = 0; g8 = base8; t8 = 0;
+                net10 = base10; tax10 = 0; net8 = base8; tax8 = 0;
             }
             else
             {
@@ -396,33 +396,33 @@ public class ReceiptProcessingService
                 // which can differ from the input when the client enters tax-excluded amounts.
                 if (extraction.Tax10TaxAmount > 0 && ((extraction.Tax10BaseAmount + extraction.Tax10TaxAmount) == base10))
                 {
-                    g10 = extraction.Tax10BaseAmount; t10 = extraction.Tax10TaxAmount;
+                    net10 = extraction.Tax10BaseAmount; tax10 = extraction.Tax10TaxAmount;
                 }
                 else
                 {
                     var res10 = isExcl
                         ? TaxCalculator.CalculateExclusive(base10, 0.10m, client.RoundingMode, false)
                         : TaxCalculator.CalculateInclusive(base10, 0.10m, client.RoundingMode, false);
-                    g10 = res10.TaxExcludedAmount; t10 = res10.TaxAmount; base10 = res10.TotalAmount;
+                    net10 = res10.TaxExcludedAmount; tax10 = res10.TaxAmount; base10 = res10.TotalAmount;
                 }
 
                 if (extraction.Tax8TaxAmount > 0 && ((extraction.Tax8BaseAmount + extraction.Tax8TaxAmount) == base8))
                 {
-                    g8 = extraction.Tax8BaseAmount; t8 = extraction.Tax8TaxAmount;
+                    net8 = extraction.Tax8BaseAmount; tax8 = extraction.Tax8TaxAmount;
                 }
                 else
                 {
                     var res8 = isExcl
                         ? TaxCalculator.CalculateExclusive(base8, 0.08m, client.RoundingMode, true)
                         : TaxCalculator.CalculateInclusive(base8, 0.08m, client.RoundingMode, true);
-                    g8 = res8.TaxExcludedAmount; t8 = res8.TaxAmount; base8 = res8.TotalAmount;
+                    net8 = res8.TaxExcludedAmount; tax8 = res8.TaxAmount; base8 = res8.TotalAmount;
                 }
             }
 
             // The combined result is the sum of the two portions. The journal credit line and the
             // receipt total both come from these figures.
-            var mixedTotalCalc = new TaxCalculationResult(base10 + base8, g10 + g8, t10 + t8, $"10%+8%軽");
-            return new ResolvedTaxBreakdown(true, true, base10, g10, t10, taxClass10, base8, g8, t8, taxClass8, mixedTotalCalc);
+            var mixedTotalCalc = new TaxCalculationResult(base10 + base8, net10 + net8, tax10 + tax8, "10%+8%軽");
+            return new ResolvedTaxBreakdown(true, true, base10, net10, tax10, taxClass10, base8, net8, tax8, taxClass8, mixedTotalCalc);
         }
 
         // Single-rate path. Any reduced-rate item, or a positive 8% base, makes the whole total
@@ -431,13 +431,12 @@ public class ReceiptProcessingService
         var is8Present = base8 > 0 || extraction.Items.Any(i => i.IsReducedTaxRate || Math.Abs(i.TaxRate - 0.08m) < 0.0005m);
         var defaultTaxRate = isTaxExemptBusiness ? 0.0m : (is8Present ? 0.08m : 0.10m);
 
-        var calcResult = isTaxExemptBusiness
+        var totalCalc = isTaxExemptBusiness
             ? new TaxCalculationResult(extraction.TotalAmount, extraction.TotalAmount, 0.0m, "対象外")
             : isExcl
                 ? TaxCalculator.CalculateExclusive(extraction.TotalAmount, defaultTaxRate, client.RoundingMode, is8Present)
                 : TaxCalculator.CalculateInclusive(extraction.TotalAmount, defaultTaxRate, client.RoundingMode, is8Present);
 
-        var totalCalc = calcResult;
         return new ResolvedTaxBreakdown(false, is8Present, is8Present ? 0m : totalCalc.TotalAmount, is8Present ? 0m : totalCalc.TaxExcludedAmount, is8Present ? 0m : totalCalc.TaxAmount,
             taxClass10, is8Present ? totalCalc.TotalAmount : 0m, is8Present ? totalCalc.TaxExcludedAmount : 0m, is8Present ? totalCalc.TaxAmount : 0m,
             taxClass8, totalCalc);
