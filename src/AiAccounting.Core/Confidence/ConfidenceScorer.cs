@@ -28,12 +28,12 @@ public static class ConfidenceScorer
         var warnings = new List<string>();
 
         // 1. OCR 識別置信度 (最大量 50%)
-        decimal ocrScore = Math.Clamp(ocrConfidence, 0.0M, 1.0M) * 0.50M;
+        decimal score = Math.Clamp(ocrConfidence, 0.0M, 1.0M) * 0.50M;
 
         // 2. 貸借平衡検証 (最大量 20%)
         if (isBalanced && totalAmount > 0)
         {
-            ocrScore += 0.20M;
+            score += 0.20M;
         }
         else
         {
@@ -43,7 +43,7 @@ public static class ConfidenceScorer
         // 3. 日期合法性检查 (最大量 10%)
         if (hasValidDate)
         {
-            ocrScore += 0.10M;
+            score += 0.10M;
         }
         else
         {
@@ -55,7 +55,7 @@ public static class ConfidenceScorer
         {
             if (isTNumberChecksumValid)
             {
-                ocrScore += 0.10M;
+                score += 0.10M;
             }
             else
             {
@@ -67,24 +67,24 @@ public static class ConfidenceScorer
             warnings.Add("未检测到适格請求書番号 (T番号)，按过渡期非适格处理");
             // A missing invoice number still earns 0.05 of the 0.10, but an invalid checksum earns
             // nothing, so a bad number scores lower than no number.
-            ocrScore += 0.05M;
+            score += 0.05M;
         }
 
         // 5. 專屬勘定科目マスター・ルール命中 (最大量 10%)
         if (isRuleMatched)
         {
-            ocrScore += 0.10M;
+            score += 0.10M;
         }
         else
         {
             warnings.Add("未命中专属记账规则，已应用默认科目 (消耗品費)");
             // A rule miss still earns 0.03 of the 0.10.
-            ocrScore += 0.03M;
+            score += 0.03M;
         }
 
         // The raw total can reach 1.00 (0.50+0.20+0.10+0.10+0.10); the clamp bounds it and
         // rounding keeps two decimals.
-        decimal finalScore = Math.Round(Math.Clamp(ocrScore, 0.0M, 1.0M), 2);
+        decimal finalScore = Math.Round(Math.Clamp(score, 0.0M, 1.0M), 2);
 
         // AI 確信度区間の再分類
         ConfidenceLevel level = finalScore switch
