@@ -7,7 +7,7 @@ namespace AiAccounting.Core.Domain
     /// <summary>
     /// 税理士事務所の顧問先 会計事務所の顧問先法人を表すコアモデル。
     /// クラウド会計連携の前提となる法人番号と適格請求書発行事業者番号（T＋13桁）を保持し、
-    /// 複数顧問先を単一 DB に分離して処理する (13)。
+    /// 複数顧問先を単一 DB に分離して処理する。
     /// </summary>
     public class ClientCompany
     {
@@ -21,7 +21,7 @@ namespace AiAccounting.Core.Domain
         /// </summary>
         public string TaxSystem { get; set; } = "Exclusive"; // Exclusive=税抜, Inclusive=税込, TaxExempt=非課税
 
-        // ---- 課税方式設定（Dashboard で編集できるように追加）----
+        // ---- 課税方式設定 ----
         /// <summary>課税方式：taxation / exemption / simplified / special_10_80</summary>
         public string? TaxSystemType { get; set; }
         /// <summary>仕訳入力方式：tax_inclusive=税込経理, tax_separate=税抜経理</summary>
@@ -39,7 +39,7 @@ namespace AiAccounting.Core.Domain
         /// <summary>弥生会計 対象年度検知スキーマ（henshuyo0/henshuyo1/unknown）</summary>
         public string? YayoiTargetEdition { get; set; }
 
-        // ---- 証票番号 / 会計ソフト連携規約（フォルダ単位の分割を排除するための新規列）----
+        // ---- 証票番号 / 会計ソフト連携規約 ----
         /// <summary>
         /// 日付元データの想定形式（"yyyy/MM/dd", "yyyy-MM-dd"）。
         /// 日付バリデーション・AI からの日付解釈に使用する。

@@ -17,7 +17,7 @@ namespace AiAccounting.Core.Domain
 
         /// <summary>
         /// 機密データ（Local）モードでも、ユーザー明示のトグルが有効なら
-        /// Gemini 転送を許可する（要件3の緩和）。既定 false。
+        /// Gemini 転送を許可する。既定 false。
         /// </summary>
         bool AllowOnlineGemini { get; set; }
 

@@ -69,7 +69,7 @@ public static class AccountingExporter
 
         foreach (var entry in orderedEntries)
         {
-            // 1. 元の証憑情報の取得
+            // 元の証憑情報の取得
             Receipt? linkedReceipt = null;
             // An empty ReceiptId, or one missing from the map, leaves the receipt null.
             // Qualification then comes from the entry itself.

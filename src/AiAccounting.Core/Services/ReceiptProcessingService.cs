@@ -48,7 +48,7 @@ public class ReceiptProcessingService
             accountWhitelist,
             ruleHints);
 
-        // 1. AIによる証憑抽出
+        // AIによる証憑抽出
         var extraction = await _extractor.ExtractReceiptAsync(imageStream, fileName, clientContext, cancellationToken);
 
         // 封開（ロック）チェック
