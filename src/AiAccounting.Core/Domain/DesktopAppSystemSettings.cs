@@ -12,7 +12,7 @@ namespace AiAccounting.Core.Domain;
 
 /// <summary>
 /// デスクトップ版のシステム設定 (AI モデル・推論ルート・記帳方針・保存先・Hot Folder)。
-/// CFG/system_settings.json に保存し、PostgreSQL パスワードはローカルマスターキーで暗号化する。
+/// Config/system_settings.json に保存し、PostgreSQL パスワードはローカルマスターキーで暗号化する。
 /// </summary>
 public sealed class DesktopAppSystemSettings
 {
@@ -111,7 +111,7 @@ public sealed class DesktopAppSystemSettings
     public string GetDecryptedPostgresPassword() => DecryptSecret(PostgresPasswordProtected);
 
     /// <summary>
-    /// The key is made once per user profile and kept in CFG/local_master.key.
+    /// The key is made once per user profile and kept in Config/local_master.key.
     /// </summary>
     public static string GetOrCreateLocalMasterKey()
     {
