@@ -520,7 +520,7 @@ public class ReceiptProcessingService
                 CompletionTokens = 0,
                 ThinkingTokens = 0
             },
-            new AiAccounting.Core.Domain.AiThoughtStepDto
+            new AiThoughtStepDto
             {
                 Step = 4,
                 PhaseTitle = "消費税端数計算・複式簿記貸借バランス検証",
