@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace AiAccounting.Core.Accounting;
 
 /// <summary>
-/// 借贷貸借平衡検証結果
+/// 貸借平衡検証結果
 /// </summary>
 public record BalanceValidationResult(
     bool IsBalanced,

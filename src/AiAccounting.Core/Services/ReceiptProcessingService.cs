@@ -126,7 +126,7 @@ public class ReceiptProcessingService
         // and the thought log all use the same text.
         ruleMatch = ruleMatch with { GeneratedSummary = truncatedSummary };
 
-        // The matched rule is saved here, presumably with state changed by the matcher such as
+        // The matched rule is saved here, with state changed by the matcher such as
         // usage counts. This save happens before the receipt, so it stays staged even if a later
         // step throws.
         if (ruleMatch.IsMatched && ruleMatch.MatchedRule != null)
