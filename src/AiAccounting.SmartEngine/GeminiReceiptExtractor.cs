@@ -64,25 +64,25 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
         var coaContext = BuildChartOfAccountsPromptContext(context);
 
         string responseText;
-        int promptTokens = 0, completionTokens = 0, totalTokens = 0;
+        int promptTokens = 0, completionTokens = 0, thinkingTokens = 0;
 
         // A null provider is treated as GEMINI. The comparison ignores case and surrounding
         // whitespace.
         var normalizedType = (ProviderType ?? "GEMINI").Trim().ToUpperInvariant();
         if (normalizedType == "LOCALGEMMA")
         {
-            (responseText, promptTokens, completionTokens, totalTokens) = await RequestLocalGemmaAsync(base64Image, coaContext, cancellationToken);
+            (responseText, promptTokens, completionTokens, thinkingTokens) = await RequestLocalGemmaAsync(base64Image, coaContext, cancellationToken);
         }
         else if (normalizedType == StringTable.Text174() || normalizedType == "GOOGLECLOUDGEMINI" || normalizedType == "OLLAMA" || normalizedType == "GOOGLEAISTUDIO" || (!string.IsNullOrWhiteSpace(EndpointUrl) && EndpointUrl.Contains("googleapis.com", StringComparison.OrdinalIgnoreCase) && normalizedType != "GEMINI"))
         {
-            (responseText, promptTokens, completionTokens, totalTokens) = await RequestOllamaOrOpenAIAsync(base64Image, coaContext, cancellationToken);
+            (responseText, promptTokens, completionTokens, thinkingTokens) = await RequestOllamaOrOpenAIAsync(base64Image, coaContext, cancellationToken);
         }
         else
         {
-            (responseText, promptTokens, completionTokens, totalTokens) = await RequestGeminiAsync(base64Image, coaContext, cancellationToken);
+            (responseText, promptTokens, completionTokens, thinkingTokens) = await RequestGeminiAsync(base64Image, coaContext, cancellationToken);
         }
 
-        return ParseAiResult(responseText, context, promptTokens, completionTokens, totalTokens);
+        return ParseAiResult(responseText, context, promptTokens, completionTokens, thinkingTokens);
     }
 
     private static string BuildChartOfAccountsPromptContext(ClientCompanyContext context)
@@ -107,7 +107,7 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
         return sb.ToString();
     }
 
-    private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int TotalTokens)> RequestLocalGemmaAsync(
+    private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int ThinkingTokens)> RequestLocalGemmaAsync(
         string base64Image,
         string coaContext,
         CancellationToken cancellationToken)
@@ -174,11 +174,11 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
             if (usage.TryGetProperty(StringTable.Text149(), out var c) && c.TryGetInt32(out var cVal)) outTokens = cVal;
         }
 
-        // This provider reports no total here, so 0 is returned for the total.
+        // This provider reports no thinking count here, so 0 is returned for it.
         return (StripCodeFences(contentText), inTokens, outTokens, 0);
     }
 
-    private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int TotalTokens)> RequestGeminiAsync(string base64Image, string coaContext, CancellationToken cancellationToken)
+    private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int ThinkingTokens)> RequestGeminiAsync(string base64Image, string coaContext, CancellationToken cancellationToken)
     {
         var modelName = string.IsNullOrWhiteSpace(ModelName) ? "gemini-3.1-flash-lite-preview" : ModelName.Trim();
         var url = $"https://generativelanguage.googleapis.com/v1beta/models/{modelName}:generateContent?key={Uri.EscapeDataString(ApiKey!.Trim())}";
@@ -223,20 +223,20 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
             .GetProperty("text")
             .GetString() ?? "{}";
 
-        int inTokens = 0, outTokens = 0, totTokens = 0;
+        int inTokens = 0, outTokens = 0, thinkingTokens = 0;
         if (doc.RootElement.TryGetProperty("usageMetadata", out var usage))
         {
             if (usage.TryGetProperty("promptTokenCount", out var p) && p.TryGetInt32(out var pVal)) inTokens = pVal;
             if (usage.TryGetProperty("candidatesTokenCount", out var c) && c.TryGetInt32(out var cVal)) outTokens = cVal;
             // The third count becomes ReceiptExtractionResult.ThinkingTokens, which is added to the
             // other two; Gemini's totalTokenCount already holds them, so its thoughts count is read.
-            if (usage.TryGetProperty("thoughtsTokenCount", out var t) && t.TryGetInt32(out var tVal)) totTokens = tVal;
+            if (usage.TryGetProperty("thoughtsTokenCount", out var t) && t.TryGetInt32(out var tVal)) thinkingTokens = tVal;
         }
 
-        return (StripCodeFences(contentText), inTokens, outTokens, totTokens);
+        return (StripCodeFences(contentText), inTokens, outTokens, thinkingTokens);
     }
 
-    private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int TotalTokens)> RequestOllamaOrOpenAIAsync(string base64Image, string coaContext, CancellationToken cancellationToken)
+    private async Task<(string JsonString, int PromptTokens, int CompletionTokens, int ThinkingTokens)> RequestOllamaOrOpenAIAsync(string base64Image, string coaContext, CancellationToken cancellationToken)
     {
         var rawEndpoint = string.IsNullOrWhiteSpace(EndpointUrl)
             ? AiModelConfigItem.GetDefaultEndpointForProvider(ProviderType)
@@ -294,20 +294,20 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
             .GetProperty("content")
             .GetString() ?? "{}";
 
-        int inTokens = 0, outTokens = 0, totTokens = 0;
+        int inTokens = 0, outTokens = 0, thinkingTokens = 0;
         if (doc.RootElement.TryGetProperty("usage", out var usage))
         {
             if (usage.TryGetProperty("prompt_tokens", out var p) && p.TryGetInt32(out var pVal)) inTokens = pVal;
             if (usage.TryGetProperty("completion_tokens", out var c) && c.TryGetInt32(out var cVal)) outTokens = cVal;
-            // The total is read from a nested usage entry, and it stays 0 when that entry is
+            // The thinking count is read from a nested usage entry, and it stays 0 when that entry is
             // absent.
-            if (usage.TryGetProperty(StringTable.Text169(), out var details) && details.TryGetProperty(StringTable.Text170(), out var t) && t.TryGetInt32(out var tVal)) totTokens = tVal;
+            if (usage.TryGetProperty(StringTable.Text169(), out var details) && details.TryGetProperty(StringTable.Text170(), out var t) && t.TryGetInt32(out var tVal)) thinkingTokens = tVal;
         }
 
-        return (StripCodeFences(contentText), inTokens, outTokens, totTokens);
+        return (StripCodeFences(contentText), inTokens, outTokens, thinkingTokens);
     }
 
-    private ReceiptExtractionResult ParseAiResult(string jsonString, ClientCompanyContext context, int tokensIn, int tokensOut, int totTokens)
+    private ReceiptExtractionResult ParseAiResult(string jsonString, ClientCompanyContext context, int tokensIn, int tokensOut, int thinkingTokens)
     {
         // An empty reply is parsed as an empty object, so every field takes its fallback. Invalid
         // JSON still throws.
@@ -521,7 +521,7 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
             bboxes,
             tokensIn,
             tokensOut,
-            totTokens,
+            thinkingTokens,
             suggestedDebit,
             suggestedCredit
         );
@@ -636,8 +636,8 @@ public sealed class GeminiReceiptExtractor : IReceiptExtractor
                 ? AiModelConfigItem.GetDefaultEndpointForProvider(providerType)
                 : model.EndpointUrl.Trim();
 
-            var url2 = rawEndpoint.TrimEnd('/') + "/models";
-            using var request = new HttpRequestMessage(HttpMethod.Get, url2);
+            var modelsUrl = rawEndpoint.TrimEnd('/') + "/models";
+            using var request = new HttpRequestMessage(HttpMethod.Get, modelsUrl);
             if (!string.IsNullOrWhiteSpace(model.ApiKey))
             {
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", model.ApiKey.Trim());
