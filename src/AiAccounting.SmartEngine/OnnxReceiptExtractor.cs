@@ -11,10 +11,10 @@ namespace AiAccounting.SmartEngine;
 /// </summary>
 public sealed class OnnxReceiptExtractor : IReceiptExtractor, IDisposable
 {
-    private readonly OnnxRuntimeSessionManager _session = new();
+    private readonly OnnxRuntimeSessionManager _sessionManager = new();
     private readonly LocalOcrPipeline _ocr = new();
 
-    public string EngineName => "LocalSmart:" + _session.ActiveExecutionProvider + "(ONNX Runtime将来拡張対応)";
+    public string EngineName => "LocalSmart:" + _sessionManager.ActiveExecutionProvider + "(ONNX Runtime将来拡張対応)";
     public bool IsOnline => false;
 
     public Task<ReceiptExtractionResult> ExtractReceiptAsync(Stream imageStream, string fileName, ClientCompanyContext context, CancellationToken cancellationToken = default)
@@ -36,7 +36,7 @@ public sealed class OnnxReceiptExtractor : IReceiptExtractor, IDisposable
             try { using var s = new MemoryStream(raw); var p = ImagePreprocessor.PreprocessImage(s); norm = p.NormalizedPngBytes; w = p.Width; h = p.Height; }
             catch { /* keep placeholder dimensions */ }
         }
-        var blocks = _ocr.RecognizeTextBlocks(raw, fileName, norm, w, h, _session);
+        var blocks = _ocr.RecognizeTextBlocks(raw, fileName, norm, w, h, _sessionManager);
         // Synchronous work wrapped in a completed task; cancellation is checked only before the
         // copy.
         return Task.FromResult(JapaneseReceiptParser.ParseFromOcrBlocks(EngineName, blocks, context.RoundingMode));
@@ -44,6 +44,6 @@ public sealed class OnnxReceiptExtractor : IReceiptExtractor, IDisposable
 
     public void Dispose()
     {
-        _session.Dispose();
+        _sessionManager.Dispose();
     }
 }

@@ -41,15 +41,15 @@ public class LocalOcrPipeline
 
         // Underscores and hyphens in the file name become spaces, and the result serves as the
         // merchant line.
-        var safeSyntheticSeed = Path.GetFileNameWithoutExtension(fileName).Replace('_', ' ').Replace('-', ' ').Trim();
-        if (string.IsNullOrWhiteSpace(safeSyntheticSeed))
+        var fileNameMerchant = Path.GetFileNameWithoutExtension(fileName).Replace('_', ' ').Replace('-', ' ').Trim();
+        if (string.IsNullOrWhiteSpace(fileNameMerchant))
         {
-            safeSyntheticSeed = "小田急フードセンター";
+            fileNameMerchant = "小田急フードセンター";
         }
 
         return
         [
-            new OcrTextBlock(safeSyntheticSeed, new BoundingBoxRect("Priority3-Merchant", Math.Round(imageWidth * 0.06, 1), 40.0, Math.Round(imageWidth * 0.7, 1), 28.0, 0), 0.45m)
+            new OcrTextBlock(fileNameMerchant, new BoundingBoxRect("Priority3-Merchant", Math.Round(imageWidth * 0.06, 1), 40.0, Math.Round(imageWidth * 0.7, 1), 28.0, 0), 0.45m)
         ];
     }
 

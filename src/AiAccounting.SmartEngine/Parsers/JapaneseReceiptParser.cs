@@ -168,8 +168,8 @@ public static partial class JapaneseReceiptParser
             int.TryParse(rMatch.Groups["day"].Value, out var rDay))
         {
             // Reiwa year N is 2018 + N, so R7 gives 2025.
-            var serviceYear = 2018 + rYear;
-            var parsedR = $"{serviceYear}-{rMonth}-{rDay}";
+            var gregorianYear = 2018 + rYear;
+            var parsedR = $"{gregorianYear}-{rMonth}-{rDay}";
             if (DateTime.TryParse(parsedR, CultureInfo.InvariantCulture, DateTimeStyles.None, out var rRes)) return rRes;
         }
 
@@ -295,16 +295,16 @@ public static partial class JapaneseReceiptParser
         if (redGross > 0m && stdGross <= 0m && grandTotal > redGross)
         {
             stdGross = grandTotal - redGross;
-            var migrated = TaxCalculator.CalculateInclusive(stdGross, 0.10m, roundingMode, false);
-            stdB = migrated.TaxExcludedAmount;
-            stdT = migrated.TaxAmount;
+            var remainderSplit = TaxCalculator.CalculateInclusive(stdGross, 0.10m, roundingMode, false);
+            stdB = remainderSplit.TaxExcludedAmount;
+            stdT = remainderSplit.TaxAmount;
         }
         else if (stdGross > 0m && redGross <= 0m && grandTotal > stdGross)
         {
             redGross = grandTotal - stdGross;
-            var migrated = TaxCalculator.CalculateInclusive(redGross, 0.08m, roundingMode, true);
-            redB = migrated.TaxExcludedAmount;
-            redT = migrated.TaxAmount;
+            var remainderSplit = TaxCalculator.CalculateInclusive(redGross, 0.08m, roundingMode, true);
+            redB = remainderSplit.TaxExcludedAmount;
+            redT = remainderSplit.TaxAmount;
         }
 
         return stdGross > 0m && redGross > 0m;
