@@ -135,10 +135,10 @@ public class AccountingDbContext : DbContext
             // other companies stay without rules.
             if (rules.Count == 0)
             {
-                var db = await ClientCompanies.FirstOrDefaultAsync(cancellationToken);
-                if (db != null)
+                var firstCompany = await ClientCompanies.FirstOrDefaultAsync(cancellationToken);
+                if (firstCompany != null)
                 {
-                    var standardRules = Core.Rules.StandardRulesCatalog.CreateStandardRules(db.Id);
+                    var standardRules = Core.Rules.StandardRulesCatalog.CreateStandardRules(firstCompany.Id);
                     AccountingRules.AddRange(standardRules);
                     await SaveChangesAsync(cancellationToken);
                 }

@@ -49,7 +49,7 @@ public class EfUnitOfWork : IUnitOfWork
             .ThenBy(r => r.Name)
             .ToListAsync(cancellationToken);
 
-        var deduplicated = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var claimedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var result = new List<AccountingRule>(raw.Count);
 
         // Client-owned rules sort first, CLIENT rules ahead of the rest, so when a client rule and
@@ -62,10 +62,10 @@ public class EfUnitOfWork : IUnitOfWork
             // seen, compared case-insensitively, is skipped.
             if (!string.Equals(rule.ScopeType, "GLOBAL", StringComparison.OrdinalIgnoreCase) ||
                 string.IsNullOrWhiteSpace(rule.RuleKey) ||
-                deduplicated.Add(rule.RuleKey))
+                claimedKeys.Add(rule.RuleKey))
             {
                 // A CLIENT rule also records its key, so a GLOBAL rule with the same key is skipped.
-                if (string.Equals(rule.ScopeType, "CLIENT", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(rule.RuleKey)) deduplicated.Add(rule.RuleKey);
+                if (string.Equals(rule.ScopeType, "CLIENT", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrWhiteSpace(rule.RuleKey)) claimedKeys.Add(rule.RuleKey);
                 result.Add(rule);
             }
         }

@@ -108,8 +108,8 @@ public class LocalFileStorage : IFileStorageService
         var package = System.Text.Json.JsonSerializer.Deserialize<PortableClientArchivePackage>(plainData)
             ?? throw new InvalidDataException("便携账套包 (.aiacct) 格式无效");
 
-        var existing = await _dbContext.ClientCompanies.AnyAsync(c => c.Id == package.Client.Id, cancellationToken);
-        if (!existing)
+        var clientExists = await _dbContext.ClientCompanies.AnyAsync(c => c.Id == package.Client.Id, cancellationToken);
+        if (!clientExists)
         {
             package.Client.ChartOfAccounts = package.Accounts;
             package.Client.AccountingRules = package.Rules;
