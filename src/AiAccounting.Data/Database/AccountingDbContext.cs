@@ -51,16 +51,16 @@ public class AccountingDbContext : DbContext
             // These projections only probe for newer columns. If any column is missing the query
             // throws, and every ALTER in the migration list is then attempted. The results are
             // discarded.
-            var _ = await ClientCompanies
+            _ = await ClientCompanies
                 .Select(c => new { c.YayoiTargetEdition, c.Status, c.UseCustomPolicy, c.CustomPointHandlingMode, c.CustomDescriptionTemplate, c.CustomMaxSummaryLength, c.CustomDefaultFallbackCategory })
                 .FirstOrDefaultAsync(cancellationToken);
-            var __ = await ChartOfAccounts
+            _ = await ChartOfAccounts
                 .Select(a => new { a.AccountType, a.IsActive })
                 .FirstOrDefaultAsync(cancellationToken);
-            var ___ = await AccountingRules
+            _ = await AccountingRules
                 .Select(r => r.RuleKey)
                 .FirstOrDefaultAsync(cancellationToken);
-            var ____ = await Receipts.Select(r => new { r.RevisionReason, r.ThoughtChainJson, r.FileHashSha256 }).FirstOrDefaultAsync(cancellationToken);
+            _ = await Receipts.Select(r => new { r.RevisionReason, r.ThoughtChainJson, r.FileHashSha256 }).FirstOrDefaultAsync(cancellationToken);
         }
         catch
         {

@@ -43,9 +43,9 @@ public class EfUnitOfWork : IUnitOfWork
         // Each client's rules are loaded along with every GLOBAL and INDUSTRY rule, whatever that
         // rule's client.
         var raw = await _db.AccountingRules
-         .Where(r => r.ClientId == clientId || r.ScopeType == "GLOBAL" || r.ScopeType == "INDUSTRY")
+            .Where(r => r.ClientId == clientId || r.ScopeType == "GLOBAL" || r.ScopeType == "INDUSTRY")
             .OrderByDescending(r => r.Priority)
-         .ThenBy(r => r.RuleKey)
+            .ThenBy(r => r.RuleKey)
             .ThenBy(r => r.Name)
             .ToListAsync(cancellationToken);
 

@@ -152,12 +152,10 @@ public class LocalFileStorage : IFileStorageService
         var output = new byte[ivLen + cipherLen];
         var offset = 0;
 
-        System.ReadOnlySpan<byte> ivSpan = aes.IV;
-        ivSpan.CopyTo(output.AsSpan(offset, ivLen));
+        aes.IV.CopyTo(output.AsSpan(offset, ivLen));
         offset += ivLen;
 
-        System.ReadOnlySpan<byte> cipherSpan = cipher;
-        cipherSpan.CopyTo(output.AsSpan(offset, cipherLen));
+        cipher.CopyTo(output.AsSpan(offset, cipherLen));
         offset += cipherLen;
 
         return output;
