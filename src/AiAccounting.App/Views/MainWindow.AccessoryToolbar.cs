@@ -5,7 +5,7 @@ using Avalonia.Layout;
 namespace AiAccounting.App.Views;
 
 /// <summary>
-/// 工程9-E: アクセサリ作業ツールバーと行テンプレート。
+/// アクセサリ作業ツールバーと行テンプレート。
 /// コマンドはウィンドウの DataContext (MainWindowViewModel) から、
 /// CommandParameter は行のデータから取得する。
 /// </summary>

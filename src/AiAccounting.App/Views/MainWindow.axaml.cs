@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         // Meta is accepted alongside Control so the same shortcuts work with Cmd on macOS.
         bool isCtrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
 
-        // 1. Quick workspace navigation shortcuts (works anywhere, including header text boxes)
+        // Quick workspace navigation shortcuts (works anywhere, including header text boxes)
         if (isCtrl)
         {
             switch (e.Key)
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             }
         }
 
-        // 2. Client Switcher overlay keyboard operations
+        // Client Switcher overlay keyboard operations
         if (e.Key == Key.Escape && vm.IsClientSwitcherOpen)
         {
             vm.CloseClientSwitcher();
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // 2.5 Dashboard inline memo editing keyboard operations
+        // Dashboard inline memo editing keyboard operations
         if (e.Source is StyledElement src && src.DataContext is BatchStatRowViewModel batchRow && batchRow.IsEditingMemo)
         {
             if (e.Key == Key.Enter)
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         // Only process inner workspace keyboard shortcuts when Workspace tab is active and Switcher is closed
         if (vm.SelectedTabIndex != 0 || vm.IsClientSwitcherOpen) return;
 
-        // 3. Receipt navigation (PageUp / PageDown)
+        // Receipt navigation (PageUp / PageDown)
         if (e.Key == Key.PageUp)
         {
             vm.Workspace.PreviousReceipt();
@@ -197,7 +197,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        // 4. General shortcuts mapping fallback
+        // General shortcuts mapping fallback
         if (!isCtrl && e.Key == Key.Enter && e.Source is TextBox)
         {
             return;
