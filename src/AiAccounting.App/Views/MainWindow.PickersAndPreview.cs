@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         var clickPos = e.GetPosition(AnnotationCanvas);
         // Every stored coordinate is held inside the image area, so no annotation can start
         // outside the picture.
-        var safeTrackClick = ClampToCanvas(clickPos, vm.Workspace);
+        var clampedClick = ClampToCanvas(clickPos, vm.Workspace);
         var color = vm.Workspace.ActiveAnnotationColor;
 
         // (A) 吹き出しテキスト要素
@@ -172,8 +172,8 @@ public partial class MainWindow : Window
             {
                 ToolType = "TEXT",
                 ColorHex = color,
-                X = safeTrackClick.X,
-                Y = safeTrackClick.Y,
+                X = clampedClick.X,
+                Y = clampedClick.Y,
                 Text = noteText
             };
 
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         if (tool == "CIRCLE" || tool == "RECT" || tool == "PEN")
         {
             _isDrawingAnnotation = true;
-            _drawStartCanvasPoint = safeTrackClick;
+            _drawStartCanvasPoint = clampedClick;
 
             e.Pointer.Capture(ReceiptPreviewViewport);
             ReceiptPreviewViewport.Cursor = new Cursor(StandardCursorType.Cross);
@@ -204,8 +204,8 @@ public partial class MainWindow : Window
                     Width = 2,
                     Height = 2
                 };
-                Canvas.SetLeft(_livePreviewShape, safeTrackClick.X);
-                Canvas.SetTop(_livePreviewShape, safeTrackClick.Y);
+                Canvas.SetLeft(_livePreviewShape, clampedClick.X);
+                Canvas.SetTop(_livePreviewShape, clampedClick.Y);
                 AnnotationCanvas.Children.Add(_livePreviewShape);
             }
             else if (tool == "RECT")
@@ -220,15 +220,15 @@ public partial class MainWindow : Window
                     Width = 2,
                     Height = 2
                 };
-                Canvas.SetLeft(_livePreviewShape, safeTrackClick.X);
-                Canvas.SetTop(_livePreviewShape, safeTrackClick.Y);
+                Canvas.SetLeft(_livePreviewShape, clampedClick.X);
+                Canvas.SetTop(_livePreviewShape, clampedClick.Y);
                 AnnotationCanvas.Children.Add(_livePreviewShape);
             }
             else if (tool == "PEN")
             {
                 _livePenPoints = new System.Collections.Generic.List<AnnotationPointDto>
                 {
-                    new AnnotationPointDto { X = safeTrackClick.X, Y = safeTrackClick.Y }
+                    new AnnotationPointDto { X = clampedClick.X, Y = clampedClick.Y }
                 };
 
                 var polyline = new Avalonia.Controls.Shapes.Polyline
@@ -237,7 +237,7 @@ public partial class MainWindow : Window
                     StrokeThickness = 4.5,
                     StrokeLineCap = PenLineCap.Round,
                     StrokeJoin = PenLineJoin.Round,
-                    Points = new System.Collections.Generic.List<Point> { safeTrackClick }
+                    Points = new System.Collections.Generic.List<Point> { clampedClick }
                 };
                 _livePreviewShape = polyline;
                 AnnotationCanvas.Children.Add(_livePreviewShape);
@@ -268,18 +268,18 @@ public partial class MainWindow : Window
         if (_isDrawingAnnotation && _livePreviewShape != null)
         {
             var currentPos = e.GetPosition(AnnotationCanvas);
-            var safeTrackMove = ClampToCanvas(currentPos, vm.Workspace);
+            var clampedMove = ClampToCanvas(currentPos, vm.Workspace);
             var tool = vm.Workspace.ActiveAnnotationTool;
 
             if (tool == "CIRCLE" || tool == "RECT")
             {
-                var x = Math.Min(_drawStartCanvasPoint.X, safeTrackMove.X);
-                var y = Math.Min(_drawStartCanvasPoint.Y, safeTrackMove.Y);
+                var x = Math.Min(_drawStartCanvasPoint.X, clampedMove.X);
+                var y = Math.Min(_drawStartCanvasPoint.Y, clampedMove.Y);
                 // The live preview is never smaller than 4 in either direction, so it stays
                 // visible while the drag starts. The stored size still comes from the raw distance
                 // when the button is released.
-                var w = Math.Max(4, Math.Abs(safeTrackMove.X - _drawStartCanvasPoint.X));
-                var h = Math.Max(4, Math.Abs(safeTrackMove.Y - _drawStartCanvasPoint.Y));
+                var w = Math.Max(4, Math.Abs(clampedMove.X - _drawStartCanvasPoint.X));
+                var h = Math.Max(4, Math.Abs(clampedMove.Y - _drawStartCanvasPoint.Y));
 
                 Canvas.SetLeft(_livePreviewShape, x);
                 Canvas.SetTop(_livePreviewShape, y);
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
                 // polyline redraws with the new end.
                 if (_livePreviewShape is Avalonia.Controls.Shapes.Polyline polyline)
                 {
-                    _livePenPoints.Add(new AnnotationPointDto { X = safeTrackMove.X, Y = safeTrackMove.Y });
+                    _livePenPoints.Add(new AnnotationPointDto { X = clampedMove.X, Y = clampedMove.Y });
                     var pts = new Avalonia.Points();
                     foreach (var p in _livePenPoints)
                     {
@@ -321,7 +321,7 @@ public partial class MainWindow : Window
         {
             _isDrawingAnnotation = false;
             var releasePos = e.GetPosition(AnnotationCanvas);
-            var safeTrackRelease = ClampToCanvas(releasePos, vm.Workspace);
+            var clampedRelease = ClampToCanvas(releasePos, vm.Workspace);
 
             var tool = vm.Workspace.ActiveAnnotationTool;
             var color = vm.Workspace.ActiveAnnotationColor;
@@ -338,10 +338,10 @@ public partial class MainWindow : Window
 
             if (tool == "CIRCLE" || tool == "RECT")
             {
-                var x = Math.Min(_drawStartCanvasPoint.X, safeTrackRelease.X);
-                var y = Math.Min(_drawStartCanvasPoint.Y, safeTrackRelease.Y);
-                var w = Math.Abs(safeTrackRelease.X - _drawStartCanvasPoint.X);
-                var h = Math.Abs(safeTrackRelease.Y - _drawStartCanvasPoint.Y);
+                var x = Math.Min(_drawStartCanvasPoint.X, clampedRelease.X);
+                var y = Math.Min(_drawStartCanvasPoint.Y, clampedRelease.Y);
+                var w = Math.Abs(clampedRelease.X - _drawStartCanvasPoint.X);
+                var h = Math.Abs(clampedRelease.Y - _drawStartCanvasPoint.Y);
 
                 // A click with almost no drag (under 10 in both directions) becomes a default
                 // 64×38 shape centred on the press point, held at 0 on the left and top. For
@@ -370,12 +370,12 @@ public partial class MainWindow : Window
             {
                 // 終点を追加（1点のみの場合は微小なオフセットを付与）
                 if (penPointsSnapshot.Count == 1 || 
-                    Math.Abs(safeTrackRelease.X - penPointsSnapshot[penPointsSnapshot.Count - 1].X) > 0.5 || 
-                    Math.Abs(safeTrackRelease.Y - penPointsSnapshot[penPointsSnapshot.Count - 1].Y) > 0.5)
+                    Math.Abs(clampedRelease.X - penPointsSnapshot[penPointsSnapshot.Count - 1].X) > 0.5 || 
+                    Math.Abs(clampedRelease.Y - penPointsSnapshot[penPointsSnapshot.Count - 1].Y) > 0.5)
                 {
                     penPointsSnapshot.Add(new AnnotationPointDto { 
-                        X = safeTrackRelease.X + (penPointsSnapshot.Count == 1 ? 2 : 0), 
-                        Y = safeTrackRelease.Y + (penPointsSnapshot.Count == 1 ? 2 : 0) 
+                        X = clampedRelease.X + (penPointsSnapshot.Count == 1 ? 2 : 0), 
+                        Y = clampedRelease.Y + (penPointsSnapshot.Count == 1 ? 2 : 0) 
                     });
                 }
 
