@@ -231,7 +231,7 @@ public partial class MainWindow : Window
                     new AnnotationPointDto { X = clampedClick.X, Y = clampedClick.Y }
                 };
 
-                var polyline = new Avalonia.Controls.Shapes.Polyline
+                _livePreviewShape = new Avalonia.Controls.Shapes.Polyline
                 {
                     Stroke = strokeBrush,
                     StrokeThickness = 4.5,
@@ -239,7 +239,6 @@ public partial class MainWindow : Window
                     StrokeJoin = PenLineJoin.Round,
                     Points = new System.Collections.Generic.List<Point> { clampedClick }
                 };
-                _livePreviewShape = polyline;
                 AnnotationCanvas.Children.Add(_livePreviewShape);
             }
 
