@@ -37,10 +37,10 @@ public class App : Application
         
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var initializer = Services.GetRequiredService<AccountingDbContext>();
+            var dbContext = Services.GetRequiredService<AccountingDbContext>();
             // Blocks until the database exists and is seeded, so the view model below never reads
             // from an empty or missing schema.
-            initializer.EnsureInitializedAndSeededAsync().GetAwaiter().GetResult();
+            dbContext.EnsureInitializedAndSeededAsync().GetAwaiter().GetResult();
             
             var viewModel = Services.GetRequiredService<MainWindowViewModel>();
             // Runs to completion before the window is created, so the first bound values are

@@ -167,8 +167,8 @@ public sealed class HotFolderMonitorService : IDisposable
             }
 
             // Subdirectories corresponding to client names
-            var dirInfos = Directory.EnumerateDirectories(folderPath, "*", SearchOption.TopDirectoryOnly);
-            foreach (var dir in dirInfos)
+            var subDirs = Directory.EnumerateDirectories(folderPath, "*", SearchOption.TopDirectoryOnly);
+            foreach (var dir in subDirs)
             {
                 var dirName = Path.GetFileName(dir);
                 if (string.IsNullOrWhiteSpace(dirName) || 
