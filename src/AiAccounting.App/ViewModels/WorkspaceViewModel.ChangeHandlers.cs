@@ -9,8 +9,6 @@ using AiAccounting.Core.Domain;
 using AiAccounting.Core.Exports;
 using AiAccounting.Data.Repositories;
 using AiAccounting.Licensing;
-using AvPoint = Avalonia.Point;
-using AvisMatrix = Avalonia.Matrix;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace AiAccounting.App.ViewModels
