@@ -139,7 +139,7 @@ namespace AiAccounting.App.ViewModels
             ApplyReceiptSearchFilter();
         }
 
-[RelayCommand]
+        [RelayCommand]
         public void ApplyReceiptSearchFilter()
         {
             IEnumerable<Receipt> filtered = _allClientReceipts;
@@ -154,8 +154,8 @@ namespace AiAccounting.App.ViewModels
                 }
             }
 
-// Filter keys that are not listed leave the set unfiltered.
-if (!string.IsNullOrWhiteSpace(ReceiptStatusFilter) && ReceiptStatusFilter != "ALL")
+            // Filter keys that are not listed leave the set unfiltered.
+            if (!string.IsNullOrWhiteSpace(ReceiptStatusFilter) && ReceiptStatusFilter != "ALL")
             {
                 filtered = ReceiptStatusFilter switch
                 {
