@@ -21,7 +21,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
     private ClientCompany? _boundClient;
     private List<ClientCompany> _allClients = new();
 
-    // ── 顾问先台帳・子标签切换・快速检索 (v9.4.2) ───────────────
+    // ── 顾问先台帳・子标签切换・快速检索 ───────────────
     [ObservableProperty] private int _selectedClientSubTabIndex;
     [ObservableProperty] private string _clientListSearchKeyword = string.Empty;
     public ObservableCollection<ClientCompany> FilteredClients { get; } = new();
@@ -40,7 +40,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
     public IReadOnlyList<string> ClientStatusOptions { get; } = new string[] { "ACTIVE (有効)", "SUSPENDED (停止中)" };
     public IReadOnlyList<string> IndustryOptions { get; } = new string[] { "SERVICE", "IT_SOFTWARE", "RETAIL", "RESTAURANT", "MANUFACTURING", "OTHER" };
 
-    // ── 税制・弥生导出・科目体系 (v2.2.0 新增柔性策略) ───────────
+    // ── 税制・弥生导出・科目体系 (柔性策略) ───────────
     [ObservableProperty] private string _taxSystemType = "GENERAL";
     [ObservableProperty] private string _taxInputMethod = "TAX_INCLUDED";
     [ObservableProperty] private string _yayoiTargetEdition = "YAYOI_DESKTOP";
@@ -63,7 +63,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
     public IReadOnlyList<string> CompositeStyleOptions { get; } = new string[] { "BALANCED_ROWS (形式A: 行内貸借対照・実機推奨)", "SEPARATE_ROWS (形式B: 貸借分離マルチ行)" };
     public IReadOnlyList<string> SingleFlagOptions { get; } = new string[] { "FLAG_2111 (伝票形式 2111・推奨)", "FLAG_2000 (単一仕訳 2000・伝統互換)" };
 
-    // v2.2.0 独自テンプレ策略
+    // 独自テンプレ策略
     [ObservableProperty] private bool _useCustomPolicy;
     [ObservableProperty] private string _customDescriptionTemplate = "{vendor} {store_name} {category}";
     [ObservableProperty] private int _customMaxSummaryLength = 64;
@@ -229,7 +229,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
         ExportCreditDepartment = client.ExportCreditDepartment ?? string.Empty;
         ExportGeneratedBy = client.ExportGeneratedBy ?? string.Empty;
 
-        // v2.2.0 独自テンプレ策略
+        // 独自テンプレ策略
         UseCustomPolicy = client.UseCustomPolicy;
         CustomDescriptionTemplate = client.CustomDescriptionTemplate ?? string.Empty;
         CustomMaxSummaryLength = client.CustomMaxSummaryLength;
@@ -414,7 +414,7 @@ public partial class ClientSettingsViewModel : ViewModelBase
         _boundClient.ExportCreditDepartment = ExportCreditDepartment.Trim();
         _boundClient.ExportGeneratedBy = ExportGeneratedBy.Trim();
 
-        // v2.2.0 独自テンプレ策略の保存
+        // 独自テンプレ策略の保存
         _boundClient.UseCustomPolicy = UseCustomPolicy;
         _boundClient.CustomDescriptionTemplate = CustomDescriptionTemplate.Trim();
         _boundClient.CustomMaxSummaryLength = CustomMaxSummaryLength;

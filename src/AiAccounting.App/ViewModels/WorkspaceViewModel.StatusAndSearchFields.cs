@@ -113,7 +113,7 @@ public partial class WorkspaceViewModel : ViewModelBase
     [ObservableProperty]
     private int _batchDuplicateSkippedCount;
 
-    /// <summary>Receipt journal drawer (API 1–4); closed by default to keep audit canvas wide.</summary>
+    /// <summary>Receipt journal drawer; closed by default to keep audit canvas wide.</summary>
     [ObservableProperty]
     private bool _isReceiptListDrawerOpen;
 
