@@ -478,15 +478,15 @@ public partial class ClientSettingsViewModel : ViewModelBase
     {
         // 弥生版の変更時に出力形式の選択を同期する
         if (_boundClient == null) return;
-        var val = ExtractCode(value);
-        if (!string.IsNullOrWhiteSpace(val))
+        var editionCode = ExtractCode(value);
+        if (!string.IsNullOrWhiteSpace(editionCode))
         {
             // This writes to the bound client immediately, without waiting for
             // SaveClientSettingsAsync. The in-memory client changes even if the user never saves.
-            _boundClient.YayoiTargetEdition = val;
+            _boundClient.YayoiTargetEdition = editionCode;
             // Only YAYOI_NEXT maps to the Next format option. Every other edition, including an
             // unmatched one, selects the desktop format at index 0.
-            ExportFormatChoice = string.Equals(val, "YAYOI_NEXT", StringComparison.OrdinalIgnoreCase) ? ExportFormatOptions[1] : ExportFormatOptions[0];
+            ExportFormatChoice = string.Equals(editionCode, "YAYOI_NEXT", StringComparison.OrdinalIgnoreCase) ? ExportFormatOptions[1] : ExportFormatOptions[0];
             ClientUpdated?.Invoke(_boundClient);
         }
     }

@@ -714,7 +714,7 @@ public partial class SystemSettingsViewModel : ViewModelBase
         var usedDb = string.IsNullOrWhiteSpace(PostgresDatabase) ? "postgres" : PostgresDatabase.Trim();
         var usedUser = string.IsNullOrWhiteSpace(PostgresUsername) ? "postgres" : PostgresUsername.Trim();
         // An unknown SSL mode text falls back to Prefer.
-        var sslText = Enum.TryParse<SslMode>(PostgresSslMode, ignoreCase: true, out var parsedSsl) ? parsedSsl : SslMode.Prefer;
+        var sslMode = Enum.TryParse<SslMode>(PostgresSslMode, ignoreCase: true, out var parsedSsl) ? parsedSsl : SslMode.Prefer;
 
         PostgresTestButtonText = "接続確認中...";
         PostgresTestResult = $"接続テスト中 ({usedHost}:{usedPort})...";
@@ -729,7 +729,7 @@ public partial class SystemSettingsViewModel : ViewModelBase
                 Database = usedDb,
                 Username = usedUser,
                 Password = PostgresPassword ?? string.Empty,
-                SslMode = sslText,
+                SslMode = sslMode,
                 Timeout = 4,
                 CommandTimeout = 4,
                 Pooling = false

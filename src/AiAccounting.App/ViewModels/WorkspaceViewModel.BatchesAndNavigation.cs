@@ -377,12 +377,12 @@ namespace AiAccounting.App.ViewModels
 
             // When there are no bytes or they fail to decode, a slip is drawn from the receipt
             // fields instead of leaving the preview blank.
-            var rx = fallbackReceipt ?? SelectedReceipt;
-            if (rx != null)
+            var receiptToRender = fallbackReceipt ?? SelectedReceipt;
+            if (receiptToRender != null)
             {
                 try
                 {
-                    PreviewBitmap = CreateRenderedReceiptBitmap(rx);
+                    PreviewBitmap = CreateRenderedReceiptBitmap(receiptToRender);
                     if (PreviewBitmap != null)
                     {
                         ImagePixelWidth = Math.Max(100, PreviewBitmap.PixelSize.Width);

@@ -92,13 +92,13 @@ public partial class WorkspaceViewModel : ViewModelBase
         // Only batches for this client, created today and whose number starts with "HF-" are merge
         // candidates, newest first.
         List<UploadBatchRecord> allBatchRecords = UploadBatchStore.LoadAll();
-        List<UploadBatchRecord> existingClosedBatches = allBatchRecords
+        List<UploadBatchRecord> todayHotFolderBatches = allBatchRecords
             .Where(b => b.ClientId == targetClient.Id && b.CreatedAt.Date == DateTime.Today && b.BatchNo.StartsWith("HF-", StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(b => b.CreatedAt)
             .ToList();
 
         UploadBatchRecord? targetBatch = null;
-        foreach (UploadBatchRecord batch in existingClosedBatches)
+        foreach (UploadBatchRecord batch in todayHotFolderBatches)
         {
             // Counts are rebuilt from the actual receipt statuses before deciding. A batch with no
             // matching receipts keeps its stored counts.
@@ -142,7 +142,7 @@ public partial class WorkspaceViewModel : ViewModelBase
         {
             // The sequence is the number of today's HF batches plus one. Example: two HF batches
             // today gives HF-20240102-03 (date from the clock, two-digit sequence).
-            int nextSeq = existingClosedBatches.Count + 1;
+            int nextSeq = todayHotFolderBatches.Count + 1;
             string newBatchNo = $"HF-{DateTime.Now:yyyyMMdd}-{nextSeq:D2}";
 
             targetBatch = new UploadBatchRecord
