@@ -291,7 +291,7 @@ namespace AiAccounting.App.ViewModels
 
             ReceiptPositionLabel = $"{idx + 1} / {total} 件";
 
-            string statusIcon = SelectedReceipt.Status switch
+            CurrentReceiptStatusBadge = SelectedReceipt.Status switch
             {
                 ReceiptStatus.Confirmed => "✓ 確認済",
                 ReceiptStatus.AiProcessed => "🤖 AI確認済",
@@ -300,7 +300,6 @@ namespace AiAccounting.App.ViewModels
                 ReceiptStatus.ExportedLocked => "🔒 出力済ロック",
                 _ => "⚠\uFE0F 要確認"
             };
-            CurrentReceiptStatusBadge = statusIcon;
             IsCurrentReceiptExportedLocked = SelectedReceipt.Status == ReceiptStatus.ExportedLocked;
 
             CurrentReceiptFileNameLabel = string.IsNullOrWhiteSpace(SelectedReceipt.OriginalFileName)
