@@ -291,7 +291,7 @@ namespace AiAccounting.App.ViewModels
 
             ReceiptPositionLabel = $"{idx + 1} / {total} 件";
 
-            string statusIcon = SelectedReceipt.Status switch
+            CurrentReceiptStatusBadge = SelectedReceipt.Status switch
             {
                 ReceiptStatus.Confirmed => "✓ 確認済",
                 ReceiptStatus.AiProcessed => "🤖 AI確認済",
@@ -300,7 +300,6 @@ namespace AiAccounting.App.ViewModels
                 ReceiptStatus.ExportedLocked => "🔒 出力済ロック",
                 _ => "⚠\uFE0F 要確認"
             };
-            CurrentReceiptStatusBadge = statusIcon;
             IsCurrentReceiptExportedLocked = SelectedReceipt.Status == ReceiptStatus.ExportedLocked;
 
             CurrentReceiptFileNameLabel = string.IsNullOrWhiteSpace(SelectedReceipt.OriginalFileName)
@@ -377,12 +376,12 @@ namespace AiAccounting.App.ViewModels
 
             // When there are no bytes or they fail to decode, a slip is drawn from the receipt
             // fields instead of leaving the preview blank.
-            var rx = fallbackReceipt ?? SelectedReceipt;
-            if (rx != null)
+            var receiptToRender = fallbackReceipt ?? SelectedReceipt;
+            if (receiptToRender != null)
             {
                 try
                 {
-                    PreviewBitmap = CreateRenderedReceiptBitmap(rx);
+                    PreviewBitmap = CreateRenderedReceiptBitmap(receiptToRender);
                     if (PreviewBitmap != null)
                     {
                         ImagePixelWidth = Math.Max(100, PreviewBitmap.PixelSize.Width);
